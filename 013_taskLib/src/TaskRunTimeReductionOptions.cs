@@ -1,0 +1,11 @@
+using dbmng;
+using mediaLib;
+
+namespace taskLib
+{
+    public class TaskRunTimeReductionOptions
+    {
+        public string videoCodec = "";
+        public string audioCodec = "";
+    }
+}
