@@ -7,7 +7,7 @@ namespace SqueezeLicense
 {
     public class LicenseManager
     {
-        private const string ApiBaseUrl = "https://api.lemonsqueezy.com";
+        private static readonly string ApiBaseUrl = Environment.GetEnvironmentVariable("LICENSE_API_URL") ?? "https://api.lemonsqueezy.com";
 
         public LicenseManager()
         {

@@ -63,9 +63,9 @@ namespace mediaLib
             string audioTrackCommands = "";
             for (int i = 0; i < listAudioFiles.Count; i++)
             {
-                // A single -filter:a is emitted before all -map options, so the tempo applies to
-                // every audio output. The audio file paths are inserted without quotes.
-                if (i == 0) audioTrackCommands += $"-filter:a \"atempo={tempo}\" ";
+                // ffmpeg applies -filter:a to the next output only, so each audio output gets its
+                // own tempo. The audio file paths are inserted without quotes.
+                audioTrackCommands += $"-filter:a \"atempo={tempo}\" ";
                 audioTrackCommands += $"-map 0:a:{i} -c:a pcm_s16le {listAudioFiles[i]} ";
             }
 

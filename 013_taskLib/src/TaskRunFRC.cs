@@ -156,7 +156,7 @@ namespace taskLib
                 
                 TimingGen timingGen = new TimingGen(10, 10, logger);
                 long outputFrameRateDenom = 0;  //denom
-                timingGen.SetupFrameRateNumDen(outputFrameRate, ref outputFrameRateNum, ref outputFrameRateDenom);
+                timingGen.SetupFrameRateNumDen(outputFrameRate, out outputFrameRateNum, out outputFrameRateDenom);
 
                 logger.LogMessage(LoggerMod.Level.Info, "start final encode");
                 int numberOfOutputFrames = (int)(srcFileInfo.durationSec * outputFrameRate);
@@ -309,7 +309,7 @@ namespace taskLib
 
             bool isFlexFrameRate = false;
             VideoFrameExtractor frameExtractor = new VideoFrameExtractor(logger, _reporters, _extraLogging);
-            frameExtractor.ExtractFramesAndAudioTracks(ffmpegPath, srcFileInfo.sourceFilename, srcFileInfo.isInterlaced, ref isFlexFrameRate, 
+            frameExtractor.ExtractFramesAndAudioTracks(ffmpegPath, srcFileInfo.sourceFilename, srcFileInfo.isInterlaced, out isFlexFrameRate, 
                                             0, -1,
                                             workDir, audioTracksFilenames, tempo, srcFileInfo.durationInFrames, startProgressPct, endProgressPct);
             if (isFlexFrameRate)

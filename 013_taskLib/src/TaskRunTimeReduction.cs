@@ -82,10 +82,10 @@ namespace taskLib
             vExtractor.ExtractFramesAndAudioTracks(
                 ffmpegPath,
                 srcFileInfo.sourceFilename, srcFileInfo.isInterlaced,
-                ref flexibleFrameRates, 0, -1,
+                out flexibleFrameRates, 0, -1,
                 workDir, audioTrackFilenames, tempo, srcFileInfo.durationInFrames,
                 startProgressPct, endProgressPct);
-            // The extractor sets this through the ref argument; the even-drop arithmetic below
+            // The extractor sets this through the out argument; the even-drop arithmetic below
             // assumes a constant frame rate, so such sources are rejected.
             if (flexibleFrameRates)
             {
@@ -532,7 +532,7 @@ namespace taskLib
                 string[] audioTrackTempNameArr = new string[sourceAudioTrackTempNameArr.Count];
                 sourceAudioTrackTempNameArr.CopyTo(audioTrackTempNameArr);
                 TimingGen timeGen = new TimingGen(10, 10, logger);
-                uint fpsNumerator; ulong fpsDenominator;
+                long fpsNumerator; long fpsDenominator;
                 timeGen.SetupFrameRateNumDen(srcFileInfo.frameRate, out fpsNumerator, out fpsDenominator);
 
                 logger.LogMessage(Level.INFO, "start final encode");

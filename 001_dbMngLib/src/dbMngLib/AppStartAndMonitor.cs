@@ -63,6 +63,9 @@ namespace dbMngLib
 
                 // Start the app
                 appProcess.Start();
+                // stderr is read as it comes, so neither pipe fills while the other is read
+                appProcess.ErrorDataReceived += (sender, e) => { if (e.Data != null) Console.WriteLine(appName + " Error: " + e.Data); };
+                appProcess.BeginErrorReadLine();
                 Console.WriteLine("Starting app");
 
                 // Monitor output asynchronously
@@ -76,13 +79,6 @@ namespace dbMngLib
                             Console.WriteLine(appName + " Output: " + output);
                         }
 
-                        var error = appProcess.StandardError.ReadLine();
-                        if (error != null)
-                        {
-                            Console.WriteLine(appName + " Error: " + error);
-                        }
-                        // Sleep for 1 seconds before reading the streams again
-                        Thread.Sleep(1000);
                     }
 
 
@@ -122,6 +118,9 @@ namespace dbMngLib
 
                 // Start the app
                 appProcess.Start();
+                // stderr is read as it comes, so neither pipe fills while the other is read
+                appProcess.ErrorDataReceived += (sender, e) => { if (e.Data != null) Console.WriteLine(appName + " Error: " + e.Data); };
+                appProcess.BeginErrorReadLine();
 
                 // Monitor output asynchronously
                 ThreadPool.QueueUserWorkItem(_ =>
@@ -134,13 +133,6 @@ namespace dbMngLib
                             Console.WriteLine(appName + " Output: " + output);
                         }
 
-                        var error = appProcess.StandardError.ReadLine();
-                        if (error != null)
-                        {
-                            Console.WriteLine(appName + " Error: " + error);
-                        }
-
-                        Thread.Sleep(100);
                     }
                 });
             }

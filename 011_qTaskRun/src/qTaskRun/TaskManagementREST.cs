@@ -99,7 +99,7 @@ namespace qTaskRun
 
         public string GetAppToStartBasename()
         {
-            return "DoTaskFromID.exe";
+            return OperatingSystem.IsWindows() ? "DoTaskFromID.exe" : "DoTaskFromID";
         }
 
         public string GetAppToStart()
