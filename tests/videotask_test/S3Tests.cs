@@ -1,0 +1,48 @@
+using s3Lib;
+using taskLib;
+using Xunit;
+
+namespace videotask_test
+{
+    [Collection("servers")]
+    public class S3Tests
+    {
+        [Fact]
+        public async Task S3SourceIsReadAndS3OutputUploaded()
+        {
+            string folder = Media.NewFolder();
+            string clip = Media.MakeClip(folder);
+            s3Utils s3 = new s3Utils();
+            Assert.True((await s3.UploadFileAsync(Servers.Bucket, "in/clip.mp4", clip, Servers.Region, "test", "test", null, 0, 1, Media.Logger)).Success);
+            RecordingReporter reporter = new RecordingReporter();
+            TaskRunFRC runner = new TaskRunFRC(reporter.AsReporters());
+            runner.SetAWSInfo("test", "test", Servers.Region);
+
+            int result = await runner.RunTask($"s3://{Servers.Bucket}/in/clip.mp4", $"s3://{Servers.Bucket}/out/clip.mov", 50, new TaskRunFRCOptions(), new string[0], Media.Logger);
+
+            Assert.Empty(reporter.Errors);
+            Assert.Equal(0, result);
+            string downloaded = Path.Combine(folder, "back.mov");
+            Assert.True((await s3.DownloadFileAsync(Servers.Bucket, "out/clip.mov", downloaded, Servers.Region, "test", "test", reporter, 0, 1, Media.Logger)).Success);
+            Assert.InRange(Media.CountFrames(downloaded), 197, 203);
+        }
+
+        [Fact]
+        public async Task MissingS3ObjectEndsAsAnError()
+        {
+            RecordingReporter reporter = new RecordingReporter();
+            TaskRunTimeReduction runner = new TaskRunTimeReduction(reporter.AsReporters());
+            runner.SetAWSInfo("test", "test", Servers.Region);
+            s3Utils s3 = new s3Utils();
+
+            Task<int> run = runner.RunTask($"s3://{Servers.Bucket}/missing.mp4", Path.Combine(Media.NewFolder(), "out.mov"), 1, new TaskRunTimeReductionOptions(), new string[0], Media.Logger);
+            var download = await s3.DownloadFileAsync(Servers.Bucket, "missing.mp4", Path.Combine(Media.NewFolder(), "m.mp4"), Servers.Region, "test", "test", null, 0, 1, Media.Logger);
+
+            Assert.Same(run, await Task.WhenAny(run, Task.Delay(60000)));
+            Assert.Equal(1, await run);
+            Assert.Single(reporter.Errors);
+            Assert.False(download.Success);
+            Assert.Contains("missing.mp4", download.ErrorMessage);
+        }
+    }
+}
