@@ -9,6 +9,14 @@ using Newtonsoft.Json.Linq;
 
 namespace qWebUI
 {
+    /// <summary>
+    /// A hot folder as the service lists it: its id alone.
+    /// </summary>
+    public class HotFolder
+    {
+        public string Id { get; set; }
+    }
+
     public class HotFolderData
     {
         public string Id { get; set; }

@@ -7,7 +7,7 @@ using System.Reflection;
 using System.Security.Principal;
 using System.Collections.Generic;
 using Microsoft.AspNetCore.Components.Forms;
-using LicenseLib;
+using SqueezeLicense;
 using System.Runtime.CompilerServices;
 
 namespace qWebUI

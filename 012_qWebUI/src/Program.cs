@@ -16,6 +16,8 @@ builder.Services.AddMvc().AddNewtonsoftJson(options =>
 {
 });
 builder.Services.AddSingleton<WeatherForecastService>();
+builder.Services.AddSingleton<qWebUI.LoggerMod>();
+builder.Services.AddScoped<HttpClient>();
 builder.Services.AddMudServices();
 
 var app = builder.Build();
@@ -64,3 +66,10 @@ if (env != null)
 cm.AddJsonFile($"appsettings.{environmentName}.json", optional: true, reloadOnChange: true);
 
 app.Run();
+
+/// <summary>
+/// Registered at start-up; no page uses it.
+/// </summary>
+class WeatherForecastService
+{
+}

@@ -37,7 +37,7 @@ public partial class FolderAutocomplete : ComponentBase
     [Parameter]
     public EventCallback<string> ValueChanged { get; set; }
 
-    private async Task<IEnumerable<string>> SearchFolders(string value)
+    private async Task<IEnumerable<string>> SearchFolders(string value, CancellationToken token)
     {
         if (string.IsNullOrEmpty(value))
             return curSuggestedFolders;
