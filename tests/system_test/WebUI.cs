@@ -12,6 +12,7 @@ namespace system_test
     public class WebUI : IDisposable
     {
         public readonly BunitContext Context = new BunitContext();
+        public readonly IRenderedComponent<MudPopoverProvider> Popovers;
         public readonly IRenderedComponent<MudDialogProvider> Dialogs;
         static readonly string PreferenceFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DorrarelFlow");
 
@@ -21,7 +22,7 @@ namespace system_test
             Context.Services.AddMudServices();
             Context.Services.AddSingleton<qWebUI.LoggerMod>();
             Context.Services.AddScoped<HttpClient>();
-            Context.Render<MudPopoverProvider>();
+            Popovers = Context.Render<MudPopoverProvider>();
             Dialogs = Context.Render<MudDialogProvider>();
         }
 
