@@ -33,45 +33,41 @@ namespace s3Lib
             return new AmazonS3Client(new BasicAWSCredentials(accessKey, secretKey), config);
         }
 
-        public async Task<S3Result> DownloadFileAsync(string bucket, string key, string localPath, string region, string accessKey, string secretKey,
+        public Task<S3Result> DownloadFileAsync(string bucket, string key, string localPath, string region, string accessKey, string secretKey,
             IProgressReport progress, double startPct, double endPct, LoggerMod logger)
         {
-            S3Result result = new S3Result();
-            try
-            {
-                using AmazonS3Client client = CreateClient(region, accessKey, secretKey);
-                using TransferUtility transfer = new TransferUtility(client);
-                TransferUtilityDownloadRequest request = new TransferUtilityDownloadRequest { BucketName = bucket, Key = key, FilePath = localPath };
-                request.WriteObjectProgressEvent += (sender, e) => progress?.SetProgressPct(startPct + (endPct - startPct) * e.PercentDone / 100.0);
-                await transfer.DownloadAsync(request);
-                progress?.SetProgressPct(endPct);
-                result.Success = true;
-            }
-            catch (Exception ex)
-            {
-                result.ErrorMessage = "S3 download of s3://" + bucket + "/" + key + " failed: " + ex.Message;
-                logger.LogMessage(LoggerMod.Level.Error, result.ErrorMessage);
-            }
-            return result;
+            TransferUtilityDownloadRequest request = new TransferUtilityDownloadRequest { BucketName = bucket, Key = key, FilePath = localPath };
+            request.WriteObjectProgressEvent += (sender, e) => progress?.SetProgressPct(startPct + (endPct - startPct) * e.PercentDone / 100.0);
+            return TransferAsync("download of", bucket, key, transfer => transfer.DownloadAsync(request), region, accessKey, secretKey, progress, endPct, logger);
         }
 
-        public async Task<S3Result> UploadFileAsync(string bucket, string key, string localPath, string region, string accessKey, string secretKey,
+        public Task<S3Result> UploadFileAsync(string bucket, string key, string localPath, string region, string accessKey, string secretKey,
             IProgressReport progress, double startPct, double endPct, LoggerMod logger)
+        {
+            TransferUtilityUploadRequest request = new TransferUtilityUploadRequest { BucketName = bucket, Key = key, FilePath = localPath };
+            request.UploadProgressEvent += (sender, e) => progress?.SetProgressPct(startPct + (endPct - startPct) * e.PercentDone / 100.0);
+            return TransferAsync("upload to", bucket, key, transfer => transfer.UploadAsync(request), region, accessKey, secretKey, progress, endPct, logger);
+        }
+
+        /// <summary>
+        /// The SDK's progress events may come out of order or stop short, so endPct is reported
+        /// once the transfer is done.
+        /// </summary>
+        private static async Task<S3Result> TransferAsync(string what, string bucket, string key, Func<TransferUtility, Task> run,
+            string region, string accessKey, string secretKey, IProgressReport progress, double endPct, LoggerMod logger)
         {
             S3Result result = new S3Result();
             try
             {
                 using AmazonS3Client client = CreateClient(region, accessKey, secretKey);
                 using TransferUtility transfer = new TransferUtility(client);
-                TransferUtilityUploadRequest request = new TransferUtilityUploadRequest { BucketName = bucket, Key = key, FilePath = localPath };
-                request.UploadProgressEvent += (sender, e) => progress?.SetProgressPct(startPct + (endPct - startPct) * e.PercentDone / 100.0);
-                await transfer.UploadAsync(request);
+                await run(transfer);
                 progress?.SetProgressPct(endPct);
                 result.Success = true;
             }
             catch (Exception ex)
             {
-                result.ErrorMessage = "S3 upload to s3://" + bucket + "/" + key + " failed: " + ex.Message;
+                result.ErrorMessage = "S3 " + what + " s3://" + bucket + "/" + key + " failed: " + ex.Message;
                 logger.LogMessage(LoggerMod.Level.Error, result.ErrorMessage);
             }
             return result;

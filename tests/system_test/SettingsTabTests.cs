@@ -59,15 +59,15 @@ namespace system_test
             using WebUI ui = new WebUI();
             var index = ui.Context.Render<Index>();
 
-            Assert.Contains("No active License", ui.Popovers.Markup);
+            ui.Popovers.WaitForAssertion(() => Assert.Contains("No active License", ui.Popovers.Markup));
             ui.Popovers.FindAll("button").First(b => b.TextContent == "Close").Click();
-            Assert.DoesNotContain("No active License", ui.Popovers.Markup);
+            ui.Popovers.WaitForAssertion(() => Assert.DoesNotContain("No active License", ui.Popovers.Markup));
 
             var tabs = index.FindComponent<MudBlazor.MudTabs>();
             index.InvokeAsync(() => tabs.Instance.ActivatePanel(2)).Wait();
             var settings = index.FindComponent<SettingsTab>();
             settings.Find("input.mud-switch-input").Change(false);
-            Assert.False(index.FindComponent<MudBlazor.MudThemeProvider>().Instance.IsDarkMode);
+            index.WaitForAssertion(() => Assert.False(index.FindComponent<MudBlazor.MudThemeProvider>().Instance.IsDarkMode));
             index.InvokeAsync(() => settings.Instance.DefaultVideoCodec = "ProRes").Wait();
             index.InvokeAsync(() => settings.Instance.DefaultMaxAttempts = 3).Wait();
 

@@ -29,12 +29,12 @@ namespace system_test
             Assert.Contains("Shorten by 2sec", cut.Markup);
 
             cut.FindAll("tr").First(r => r.TextContent.Contains("/out/b.mov")).QuerySelector("button.ma-n3").Click();
-            Assert.Contains("Source: /in/b.mp4.  Task Type: AdMax", cut.Markup);
+            cut.WaitForAssertion(() => Assert.Contains("Source: /in/b.mp4.  Task Type: AdMax", cut.Markup));
             Assert.Contains("Current attempt: 2/2", cut.Markup);
             Assert.Contains("Error: Boom", cut.Markup);
 
             cut.Find("input[placeholder=Search]").Input("boom");
-            Assert.DoesNotContain("/out/a.mov", cut.Markup);
+            cut.WaitForAssertion(() => Assert.DoesNotContain("/out/a.mov", cut.Markup));
             Assert.Contains("/out/b.mov", cut.Markup);
 
             cut.Find("input[placeholder=Search]").Input("");
