@@ -108,6 +108,14 @@ namespace system_test
             using Process scheduler = Start("qTaskRun");
             try
             {
+                // one slot: the second task starts only in a later round of the scheduler
+                Dictionary<string, DateTime> started = new Dictionary<string, DateTime>();
+                Until(() =>
+                {
+                    foreach (string id in ids.Where(id => !started.ContainsKey(id) && (string)Get(Tasks, id)["processID"] != "")) started[id] = DateTime.Now;
+                    return started.Count == 2;
+                }, 30);
+                Assert.True(Math.Abs((started[ids[0]] - started[ids[1]]).TotalSeconds) > 1.5);
                 Until(() => ids.All(id => (string)Get(Tasks, id)["status"] == "all-error"), 40);
 
                 foreach (string id in ids)
