@@ -15,6 +15,8 @@ namespace mediaLib
         Mat _prevImage;
         Mat _nextImage;
         TimingGen _timingGen;
+        Mat _gridX;
+        Mat _gridY;
 
         public OpticalFlow(LoggerMod logger)
         {
@@ -82,23 +84,34 @@ namespace mediaLib
         }
 
         /// <summary>
-        /// Samples the image at each pixel moved by scale times the flow.
+        /// Each pixel's own x and y, made once per image size since every warp needs them.
         /// </summary>
-        private static Mat Warp(Mat image, Mat flow, float scale)
+        private void EnsureGrid(Size size)
         {
-            Mat[] flowXY = flow.Split();
-            float[] xs = new float[flow.Cols];
+            if (_gridX != null && _gridX.Size() == size) return;
+            _gridX?.Dispose();
+            _gridY?.Dispose();
+            float[] xs = new float[size.Width];
             for (int i = 0; i < xs.Length; i++) xs[i] = i;
-            float[] ys = new float[flow.Rows];
+            float[] ys = new float[size.Height];
             for (int i = 0; i < ys.Length; i++) ys[i] = i;
             using Mat row = Mat.FromPixelData(1, xs.Length, MatType.CV_32F, xs);
             using Mat column = Mat.FromPixelData(ys.Length, 1, MatType.CV_32F, ys);
-            using Mat gridX = Cv2.Repeat(row, ys.Length, 1);
-            using Mat gridY = Cv2.Repeat(column, 1, xs.Length);
+            _gridX = Cv2.Repeat(row, ys.Length, 1);
+            _gridY = Cv2.Repeat(column, 1, xs.Length);
+        }
+
+        /// <summary>
+        /// Samples the image at each pixel moved by scale times the flow.
+        /// </summary>
+        private Mat Warp(Mat image, Mat flow, float scale)
+        {
+            EnsureGrid(flow.Size());
+            Mat[] flowXY = flow.Split();
             using Mat mapX = new Mat();
             using Mat mapY = new Mat();
-            Cv2.ScaleAdd(flowXY[0], scale, gridX, mapX);
-            Cv2.ScaleAdd(flowXY[1], scale, gridY, mapY);
+            Cv2.ScaleAdd(flowXY[0], scale, _gridX, mapX);
+            Cv2.ScaleAdd(flowXY[1], scale, _gridY, mapY);
             Mat warped = new Mat();
             Cv2.Remap(image, warped, mapX, mapY, InterpolationFlags.Linear, BorderTypes.Replicate);
             foreach (Mat m in flowXY) m.Dispose();
@@ -109,7 +122,7 @@ namespace mediaLib
         /// Share (0..1) of the pixels that the flow fails to match: the later image warped back
         /// onto the earlier one differs visibly there.
         /// </summary>
-        private static float GetFlowDifficulty(Mat prevGray, Mat nextGray, Mat flowForward)
+        private float GetFlowDifficulty(Mat prevGray, Mat nextGray, Mat flowForward)
         {
             using Mat warpedNext = Warp(nextGray, flowForward, 1);
             using Mat diff = new Mat();
