@@ -6,13 +6,17 @@ namespace system_test
 {
     public class LauncherAndCleanupTests
     {
-        private static int FindProcess(string commandLinePart)
+        /// <summary>
+        /// The launcher's child whose command line holds commandLinePart, or 0.
+        /// </summary>
+        private static int FindChild(Process parent, string commandLinePart)
         {
             foreach (string dir in Directory.GetDirectories("/proc"))
             {
                 try
                 {
-                    if (int.TryParse(Path.GetFileName(dir), out int pid) && File.ReadAllText(Path.Combine(dir, "cmdline")).Contains(commandLinePart)) return pid;
+                    if (int.TryParse(Path.GetFileName(dir), out int pid) && File.ReadAllText(Path.Combine(dir, "cmdline")).Contains(commandLinePart)
+                        && File.ReadAllText(Path.Combine(dir, "stat")).Split(") ")[1].Split(' ')[1] == parent.Id.ToString()) return pid;
                 }
                 catch (IOException) { }
             }
@@ -26,12 +30,13 @@ namespace system_test
             try
             {
                 foreach (int port in new[] { 1877, 1866, 1888 }) WaitForPort(port);
-                int first = FindProcess("tasksREST.dll");
-                Assert.NotEqual(0, FindProcess("qTaskRun.dll"));
-                Assert.NotEqual(0, FindProcess("qHotFolderRun.dll"));
+                int first = FindChild(launcher, "tasksREST.dll");
+                Assert.NotEqual(0, first);
+                Assert.NotEqual(0, FindChild(launcher, "qTaskRun.dll"));
+                Assert.NotEqual(0, FindChild(launcher, "qHotFolderRun.dll"));
 
                 Process.GetProcessById(first).Kill();
-                Until(() => FindProcess("tasksREST.dll") != 0 && FindProcess("tasksREST.dll") != first, 30);
+                Until(() => FindChild(launcher, "tasksREST.dll") != 0 && FindChild(launcher, "tasksREST.dll") != first, 30);
                 WaitForPort(1877);
                 // every request is logged to the console: the launcher must keep reading it
                 for (int i = 0; i < 1500; i++) Assert.True(Send(HttpMethod.Get, Tasks + "/no-such-task").StatusCode == System.Net.HttpStatusCode.NotFound);

@@ -20,7 +20,7 @@ namespace system_test
         {
             Directory.CreateDirectory(Path.Combine(Home, "docs"));
             ExplorerLog = Path.Combine(Home, "explorer.log");
-            xvfb = Process.Start("Xvfb", ":97 -screen 0 1280x800x24");
+            xvfb = Process.Start("Xvfb", ":97 -nolock -screen 0 1280x800x24");
             Thread.Sleep(1000);
             SetEnv("DISPLAY", ":97");
             SetEnv("HOME", Home);

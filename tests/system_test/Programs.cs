@@ -128,6 +128,7 @@ namespace system_test
 
         public Services()
         {
+            Directory.CreateDirectory(dbMngLib.APIUrls.GetDbPath());
             foreach (string db in new[] { "db-tasks.sqlite", "db-settings.sqlite", "db-hotfolders.sqlite" })
             {
                 File.Delete(Path.Combine(dbMngLib.APIUrls.GetDbPath(), db));

@@ -52,6 +52,7 @@ namespace system_test
             cut.WaitForAssertion(() => Assert.Contains("Create Tasks...", cut.Markup));
 
             cut.FindAll("button").First(b => b.TextContent.Contains("Create Tasks...")).Click();
+            ui.Dialogs.WaitForAssertion(() => Assert.Contains(ui.Dialogs.FindAll("button"), b => b.TextContent == "Create"));
             ui.Dialogs.FindAll("button").First(b => b.TextContent == "Create").Click();
             ui.Dialogs.WaitForAssertion(() => Assert.Contains("License Not Activated", ui.Dialogs.Markup));
 
@@ -116,7 +117,8 @@ namespace system_test
         {
             DeleteAll(Tasks);
             string failed = Post(Tasks, new { taskType = "DummyTask", sourceFilename = "a", outputFilename = "/out/f.mov", status = "task-error", progressPct = "40" });
-            string running = Post(Tasks, new { taskType = "DummyTask", sourceFilename = "a", outputFilename = "/out/r.mov", status = "running", processID = "4242" });
+            // a process number that no process can have: a scheduler that runs later may try to end it
+            string running = Post(Tasks, new { taskType = "DummyTask", sourceFilename = "a", outputFilename = "/out/r.mov", status = "running", processID = int.MaxValue.ToString() });
             using WebUI ui = new WebUI();
             var cut = ui.Context.Render<TaskList>();
             cut.WaitForAssertion(() => Assert.Contains("/out/r.mov", cut.Markup));
@@ -133,7 +135,7 @@ namespace system_test
 
             Call(cut.Instance, "OnCancelSelectedTasks");
             Assert.Equal("cancelling", (string)Get(Tasks, running)["status"]);
-            Assert.Equal("4242", (string)Get(Tasks, running)["processID"]);
+            Assert.Equal(int.MaxValue.ToString(), (string)Get(Tasks, running)["processID"]);
             Select(failed);
             Call(cut.Instance, "OnDeleteSelectedTasks");
             Assert.Equal("deleting", (string)Get(Tasks, failed)["status"]);
