@@ -29,7 +29,7 @@ namespace system_test
             ui.Dialogs.WaitForAssertion(() => Assert.Contains("Activation Failed", ui.Dialogs.Markup), TimeSpan.FromSeconds(10));
             Assert.Contains("license_key not found.", ui.Dialogs.Markup);
             Assert.True(cut.FindAll("button").First(b => b.TextContent == "Deactivate").HasAttribute("disabled"));
-            Assert.Contains("Version: x.y.z", cut.Markup);
+            Assert.Contains("Version: 1.0.0", cut.Markup);
         }
 
         [Fact]

@@ -48,7 +48,7 @@ namespace videotask_test
             return (Task<int>)method.Invoke(null, new object[] { logger, frcOnly, taskType, source, output, "H.264", "AAC", "", "", "" });
         }
 
-        [Fact]
+        [OpenCvFact]
         public void BehindTheLicenceTheConfiguredRunnerRuns()
         {
             string folder = Media.NewFolder();

@@ -6,7 +6,7 @@ namespace videotask_test
 {
     public class FrameRateConversionTests
     {
-        [Theory]
+        [OpenCvTheory]
         [InlineData(50.0, "ProRes", "AAC", "prores", "aac")]
         [InlineData(29.97, "H.264", "PCM", "h264", "pcm_s16le")]
         public async Task ClipBecomesMovAtTheAskedRate(double rate, string videoCodec, string audioCodec, string expectedVideo, string expectedAudio)

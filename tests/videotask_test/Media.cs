@@ -1,6 +1,8 @@
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using dbmng;
 using dbMngLib;
+using Xunit;
 
 namespace videotask_test
 {
@@ -79,5 +81,26 @@ namespace videotask_test
         public void SetProgressPct(double pct) { lock (Progress) Progress.Add(pct); }
         public void SetErrorMessage(string message) { Errors.Add(message); }
         public Reporters AsReporters() { return new Reporters { progReporter = this, errorReporter = this }; }
+    }
+
+    /// <summary>
+    /// A test that loads OpenCV: skipped off x64, where no native OpenCvSharp runtime is served.
+    /// </summary>
+    public class OpenCvFactAttribute : FactAttribute
+    {
+        public const string NoRuntime = "OpenCvSharp's native runtime is served for linux-x64 only";
+
+        public OpenCvFactAttribute()
+        {
+            if (RuntimeInformation.ProcessArchitecture != Architecture.X64) Skip = NoRuntime;
+        }
+    }
+
+    public class OpenCvTheoryAttribute : TheoryAttribute
+    {
+        public OpenCvTheoryAttribute()
+        {
+            if (RuntimeInformation.ProcessArchitecture != Architecture.X64) Skip = OpenCvFactAttribute.NoRuntime;
+        }
     }
 }

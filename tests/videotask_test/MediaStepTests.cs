@@ -7,7 +7,7 @@ namespace videotask_test
 {
     public class MediaStepTests
     {
-        [Fact]
+        [OpenCvFact]
         public void ExtractionSpeedsUpEveryAudioTrackAndTheCutAndFrozenFramesAreFound()
         {
             string folder = Media.NewFolder();
@@ -33,7 +33,7 @@ namespace videotask_test
             Assert.Equal(Enumerable.Range(50, 25).ToList(), staticFrames);
         }
 
-        [Fact]
+        [OpenCvFact]
         public void OpticalFlowMovesContentToTheTimingAndKeepsTimingZeroAsItIs()
         {
             using Mat noise = new Mat(26, 36, MatType.CV_8UC3);

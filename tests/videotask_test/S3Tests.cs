@@ -7,7 +7,7 @@ namespace videotask_test
     [Collection("servers")]
     public class S3Tests
     {
-        [Fact]
+        [OpenCvFact]
         public async Task S3SourceIsReadAndS3OutputUploaded()
         {
             string folder = Media.NewFolder();

@@ -6,7 +6,7 @@ namespace videotask_test
 {
     public class TimeReductionTests
     {
-        [Fact]
+        [OpenCvFact]
         public async Task ClipBecomesShorterWithItsAudioSpedUp()
         {
             string folder = Media.NewFolder();
