@@ -34,12 +34,10 @@ namespace mediaLib
             {
                 if (endFrame > 0)
                 {
-                    // The select filter runs after yadif=1, so n counts field-rate output frames
-                    // (double the source rate), not source frames.
-                    vFilter = $"-vf \"vfrdet,yadif=1,select=between(n\\,{startFrame}\\, {endFrame})\"";   // $-prefix = "interpolated string"
-                    // Progress is scaled to the selected range. between() includes both ends, so
-                    // the real count is one higher.
-                    nbOfSourceFrames = endFrame - startFrame;
+                    // The select filter runs before yadif=1, so n counts source frames.
+                    vFilter = $"-vf \"vfrdet,select=between(n\\,{startFrame}\\, {endFrame}),yadif=1\"";   // $-prefix = "interpolated string"
+                    // Progress is scaled to the selected range. between() includes both ends.
+                    nbOfSourceFrames = endFrame - startFrame + 1;
                 }
                 else
                 {
@@ -51,7 +49,7 @@ namespace mediaLib
                 if (endFrame > 0)
                 {
                     vFilter = $"-vf \"vfrdet,select=between(n\\,{startFrame}\\, {endFrame})\"";
-                    nbOfSourceFrames = endFrame - startFrame;
+                    nbOfSourceFrames = endFrame - startFrame + 1;
                 }
                 else
                 {
@@ -64,9 +62,9 @@ namespace mediaLib
             for (int i = 0; i < listAudioFiles.Count; i++)
             {
                 // ffmpeg applies -filter:a to the next output only, so each audio output gets its
-                // own tempo. The audio file paths are inserted without quotes.
+                // own tempo. The audio file paths are quoted, as the other paths are.
                 audioTrackCommands += $"-filter:a \"atempo={tempo}\" ";
-                audioTrackCommands += $"-map 0:a:{i} -c:a pcm_s16le {listAudioFiles[i]} ";
+                audioTrackCommands += $"-map 0:a:{i} -c:a pcm_s16le \"{listAudioFiles[i]}\" ";
             }
 
             // -vsync 0 passes frames through without duplication or dropping, so the JPEG

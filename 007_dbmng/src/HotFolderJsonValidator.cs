@@ -119,7 +119,7 @@ namespace dbmng
         }
         public string GetValidExample()
         {
-            return @"{""sourceInboxFolder"":""C:\temp\srcInbox"",""sourceProcessingFolder"":""C:\temp\srcProc"",""sourceCompletionFolder"":""C:\temp\srcDone"",""sourceErrorFolder"":""C:\temp\srscError"",""outputFolder"":""C:\temp\output"",""taskType"":""FRC""}";
+            return @"{""sourceInboxFolder"":""C:\\temp\\srcInbox"",""sourceProcessingFolder"":""C:\\temp\\srcProc"",""sourceCompletionFolder"":""C:\\temp\\srcDone"",""sourceErrorFolder"":""C:\\temp\\srscError"",""outputFolder"":""C:\\temp\\output"",""taskType"":""FRC"",""outputFrameRate"":""50.0""}";
         }
 
         /// <summary>

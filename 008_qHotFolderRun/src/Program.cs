@@ -142,7 +142,10 @@ namespace qHotFolderRun
 
             return result;
         }
-        private static void PostNewTask(string baseUrl, string jsonStr, LoggerMod logger)
+        /// <summary>
+        /// Returns true when the task service took the task.
+        /// </summary>
+        private static bool PostNewTask(string baseUrl, string jsonStr, LoggerMod logger)
         {
             using (HttpClient client = new HttpClient())
             {
@@ -153,13 +156,13 @@ namespace qHotFolderRun
                     // order.
                     HttpResponseMessage response = client.PostAsync(baseUrl, content).Result;
 
-                    // A non-success status is logged with its body but not thrown. The file has
-                    // already been moved either way.
+                    // A non-success status is logged with its body but not thrown.
                     if (response.IsSuccessStatusCode)
                     {
                         string responseContent = response.Content.ReadAsStringAsync().Result;
                         Console.WriteLine("POST request successful. Response: " + responseContent);
                         logger.LogMessage(LoggerMod.Level.INFO, "POST request successful. Response: " + responseContent);
+                        return true;
                     }
                     else
                     {
@@ -175,6 +178,7 @@ namespace qHotFolderRun
                     logger.LogMessage(LoggerMod.Level.ERROR, "POST failed, exception: " + ex.Message);
                 }
             }
+            return false;
         }
 
         static void ProcessNewlyStableFiles(List<string> listStableFiles,  string hotFolderJson, LoggerMod logger)
@@ -226,7 +230,12 @@ namespace qHotFolderRun
 
                     string sNewTask = jsonTaskStr.ToString();
                     Console.WriteLine(sNewTask);
-                    PostNewTask(APIUrls.GetTasksURL(), sNewTask, logger);
+                    if (!PostNewTask(APIUrls.GetTasksURL(), sNewTask, logger))
+                    {
+                        // No task was made: the file goes back to the inbox, so a later round
+                        // queues it again.
+                        File.Move(newFilename, listStableFiles[jj]);
+                    }
                 }
                 catch (Exception ex)
                 {

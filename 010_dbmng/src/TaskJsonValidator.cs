@@ -94,11 +94,10 @@ namespace dbmng
 
         public string GetValidExample()
         {
-            // Its taskType is "MCFRC", which ValidateData rejects as invalid.
-            return "{\"sourceFilename\":\"C:\\temp\\my source\\mysrc\\src.mp4\"," + 
-                "\"outputFilename\":\"C:\\temp\\out.mp4\"," + 
+            return "{\"sourceFilename\":\"C:\\\\temp\\\\my source\\\\mysrc\\\\src.mp4\"," + 
+                "\"outputFilename\":\"C:\\\\temp\\\\out.mp4\"," + 
                 "\"outputFrameRate\":\"50.0\"," +
-                "\"taskType\":\"MCFRC\"}";
+                "\"taskType\":\"FRC\"}";
         }
 
         /// <summary>

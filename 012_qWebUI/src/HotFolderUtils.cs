@@ -122,7 +122,7 @@ namespace qWebUI
                     existingFolderData.outputFolder = updatedFolderData.outputFolder;
                     existingFolderData.info = updatedFolderData.info;
                     existingFolderData.outputFilenameScheme = updatedFolderData.outputFilenameScheme;
-                    existingFolderData.outputFolder = updatedFolderData.outputFolder;
+                    existingFolderData.maxAttempts = updatedFolderData.maxAttempts;
                     existingFolderData.outputFrameRate = updatedFolderData.outputFrameRate;
                     existingFolderData.timeReductionSec = updatedFolderData.timeReductionSec;
                     existingFolderData.sourceCompletionFolder = updatedFolderData.sourceCompletionFolder;
@@ -286,10 +286,8 @@ namespace qWebUI
 
             try
             {
-                // A new HttpClient is created on each call and is never disposed.
-                HttpClient httpClient = new HttpClient();
-                // Any failure here or in the loop is caught below, so the caller cannot tell a
-                // partial list from a complete one.
+                using HttpClient httpClient = new HttpClient();
+                // Any failure here or in the loop is caught below.
                 string jsonContent = await httpClient.GetStringAsync(apiUrlHotfolders);
 
                 // Deserialize JSON array into a list of HotFolder objects with only the ID property populated
@@ -299,7 +297,7 @@ namespace qWebUI
                 foreach (var hotFolder in hotFolders)
                 {
                     // Construct the URL for the detailed data based on the folder ID
-                    string individualFolderUrl = "http://localhost:1888/hotfolders/" + hotFolder.Id;
+                    string individualFolderUrl = apiUrlHotfolders + "/" + hotFolder.Id;
 
                     // Fetch detailed data for the folder ID
                     string individualFolderContent = await httpClient.GetStringAsync(individualFolderUrl);
@@ -314,9 +312,11 @@ namespace qWebUI
                     hotFolderDataList.Add(hotFolderData);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Errors are ignored; the folders fetched so far are returned
+                // A partial list is not the current state: the caller keeps what it shows.
+                Console.WriteLine("Failed to fetch the hot folders: " + ex.Message);
+                return null;
             }
 
             return hotFolderDataList;

@@ -86,6 +86,7 @@ namespace qWebUI
         }
             if (openFolder == "cancel")
         {
+            File.Delete(filenameFolder);
             return false;
         }
 

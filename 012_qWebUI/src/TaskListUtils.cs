@@ -60,7 +60,7 @@ namespace qWebUI
             ObservableCollection<TaskData> taskDataList = new ObservableCollection<TaskData>();
             try
             {
-                var httpClient = new HttpClient();
+                using var httpClient = new HttpClient();
                 string jsonString = await httpClient.GetStringAsync(apiUrlTasks);
                 // task-id array as is
                 List<TaskData> taskDataArray;
@@ -70,9 +70,7 @@ namespace qWebUI
                 // Request the task details for each of the task-ids.
                 foreach (TaskData entry in taskDataArray)
                 {
-                    // Detail requests always go to this fixed host, whatever apiUrlTasks points
-                    // at.
-                    string apiUrl_task = "http://localhost:1877/tasks/" + entry.Id;
+                    string apiUrl_task = apiUrlTasks + "/" + entry.Id;
                     string jsonStringTask = await httpClient.GetStringAsync(apiUrl_task);
 
                     TaskData taskValue = JsonConvert.DeserializeObject<TaskData>(jsonStringTask);
@@ -83,9 +81,10 @@ namespace qWebUI
             }
             catch (Exception ex)
             {
+                // A partial list is not the current state: the caller keeps what it shows.
+                Console.WriteLine("Failed to fetch the tasks: " + ex.Message);
+                return null;
             }
-            // Any failure stops the loop, and the tasks fetched so far are returned. If the list
-            // request fails, the collection is empty.
             return taskDataList;
         }
 
@@ -128,6 +127,8 @@ namespace qWebUI
                     existingFolderData.outputFrameRate = updatedFolderData.outputFrameRate;
                     existingFolderData.processID = updatedFolderData.processID;
                     existingFolderData.sourceErrorFolder = updatedFolderData.sourceErrorFolder;
+                    existingFolderData.sourceCompletionFolder = updatedFolderData.sourceCompletionFolder;
+                    existingFolderData.timeReductionSec = updatedFolderData.timeReductionSec;
                     existingFolderData.sourceFilename = updatedFolderData.sourceFilename;
                     existingFolderData.taskType = updatedFolderData.taskType;
                 }

@@ -32,7 +32,7 @@ namespace taskLib
             {
                 writePct = true;
             }
-            else if (_lastProgressValueWrittenToDB - pct > 1)
+            else if (pct - _lastProgressValueWrittenToDB > 1)
             {
                 writePct = true;
             }

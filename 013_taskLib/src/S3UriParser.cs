@@ -19,7 +19,7 @@ namespace taskLib {
 				string bucketName = uri.Host;
 
 				// Extract key name from path
-				string keyName = uri.AbsolutePath.TrimStart('/');
+				string keyName = Uri.UnescapeDataString(uri.AbsolutePath.TrimStart('/'));
 
 				// Get suggested file name
 				string suggestedFileName = GetSuggestedFileName(keyName);

@@ -207,7 +207,7 @@ namespace taskLib
                 outputFile = Path.Combine(workFolder, "tmp" + Guid.NewGuid().ToString() + Path.GetFileName(outputFile));
             }
 
-            if (outputFile.StartsWith("\"http") || outputFile.StartsWith("\"http"))
+            if (outputFile.StartsWith("\"http") || outputFile.StartsWith("http"))
             {
                 _reporters.errorReporter.SetErrorMessage("http target not supported");
                 return 1;
@@ -243,12 +243,14 @@ namespace taskLib
                             s3Lib.s3Utils s3u = new s3Lib.s3Utils();
                             Uri uri = new Uri(s3OutputFile);
                             string bucketName = uri.Host;
-                            string objName = uri.AbsolutePath.TrimStart('/');
+                            string objName = Uri.UnescapeDataString(uri.AbsolutePath.TrimStart('/'));
                             var result = await s3u.UploadFileAsync(bucketName, objName, outputFile, _awsRegion, _awsAccessKey, _awsSecretKey, 
                                 _reporters.progReporter, 90, 100, logger);
                             if (!result.Success)
                             {
                                 _reporters.errorReporter.SetErrorMessage(result.ErrorMessage);
+                                // the output never reached S3, so the run fails
+                                throw new Exception(result.ErrorMessage);
                             }
                             _reporters.progReporter.SetProgressPct(100);
                             logger.LogMessage(LoggerMod.Level.Info, "runTask/finishing, upload to S3 done");

@@ -354,8 +354,9 @@ namespace taskLib
         }
 
         /// <summary>
-        /// Builds four frames from five inputs. The fractions 0.125, 0.25, 0.75 and 0.875 each go
-        /// with the next input pair, and each result is written to the next output number.
+        /// Builds four frames from five inputs. The fractions 0.125, 0.375, 0.625 and 0.875 each go
+        /// with the next input pair, so the four frames lie evenly in time, and each result is
+        /// written to the next output number.
         /// </summary>
         private void Create4FramesFrom5Frames(
     string frame0, string frame1, string frame2, string frame3, string frame4,
@@ -379,7 +380,7 @@ namespace taskLib
                 Cv2.ImWrite(path, listNewGeneratedFrames[0]);
                 listNewGeneratedFrames[0].Dispose();
 
-                frameCalcFraction[0] = 0.25f;
+                frameCalcFraction[0] = 0.375f;
                 var nextImage1 = Cv2.ImRead(frame2, ImreadModes.Color);
                 of.AddNextVideoSequenceImage(nextImage1);
                 var listNewGeneratedFrames1 = of.GenerateFrames(frameCalcFraction, _printInfoOnFrames);
@@ -389,7 +390,7 @@ namespace taskLib
                 Cv2.ImWrite(path1, listNewGeneratedFrames1[0]);
                 listNewGeneratedFrames1[0].Dispose();
 
-                frameCalcFraction[0] = 0.75f;
+                frameCalcFraction[0] = 0.625f;
                 var nextImage2 = Cv2.ImRead(frame3, ImreadModes.Color);
                 of.AddNextVideoSequenceImage(nextImage2);
                 var listNewGeneratedFrames2 = of.GenerateFrames(frameCalcFraction, _printInfoOnFrames);
@@ -455,7 +456,7 @@ namespace taskLib
             Console.WriteLine("Reduce time from " + srcDurationSeconds.ToString() + "s to " + reducedClipDurationSec.ToString() + "s");
             Console.WriteLine("tempo: " + tempo.ToString());
 
-            if (tempo > 1.25)
+            if (tempo > 1.25 || tempo < 0)
             {
 				string msg = "Time reduction too strong, from " + srcDurationSeconds.ToString() + "s to " + reducedClipDurationSec.ToString() + "s.  Exceeds 25%.";
                 _reporters.errorReporter.SetErrorMessage(msg);
@@ -590,7 +591,7 @@ namespace taskLib
                 outputFile = Path.Combine(tmpBaseFolder, "tmp" + System.Guid.NewGuid().ToString() + Path.GetFileName(outputFile));
             }
 
-			if (outputFile.StartsWith("\"http") || outputFile.StartsWith("\"http"))
+			if (outputFile.StartsWith("\"http") || outputFile.StartsWith("http"))
             {
 				_reporters.errorReporter.SetErrorMessage("http target not supported");
 				return 1;
@@ -645,7 +646,7 @@ namespace taskLib
                             // leading slash.
                             Uri uri = new Uri(s3OutputFile);
                             string bucketName = uri.Host;
-                            string keyName = uri.AbsolutePath.TrimStart('/');
+                            string keyName = Uri.UnescapeDataString(uri.AbsolutePath.TrimStart('/'));
 
                             var result = await s3u.UploadFileAsync(
                                 bucketName,
@@ -659,11 +660,12 @@ namespace taskLib
                                  100,
                                  logger);
 
-                            // A failed upload records an error, but the method's return value is
-                            // already set and does not change.
+                            // A failed upload records an error and fails the run: the return value
+                            // is already set, so it is thrown.
                             if (!result.Success)
                             {
                                 _reporters.errorReporter.SetErrorMessage(result.ErrorMessage);
+                                throw new Exception(result.ErrorMessage);
                             }
 
                             _reporters.progReporter.SetProgressPct(100);

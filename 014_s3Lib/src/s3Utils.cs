@@ -84,7 +84,7 @@ namespace s3Lib
                 GetPreSignedUrlRequest request = new GetPreSignedUrlRequest
                 {
                     BucketName = uri.Host,
-                    Key = uri.AbsolutePath.TrimStart('/'),
+                    Key = Uri.UnescapeDataString(uri.AbsolutePath.TrimStart('/')),
                     Verb = HttpVerb.GET,
                     Expires = DateTime.UtcNow.AddHours(12),
                     // the URL follows the endpoint's scheme, so a local http endpoint gives an http URL

@@ -51,9 +51,11 @@ namespace system_test
             Invoke("OnEditSelectedHotFolder");
             Assert.Equal(50, Dialog().outputFrameRate);
             Dialog().outputFrameRate = 25;
+            Dialog().maxAttempts = 4;
             Invoke("SubmitDialog");
             Assert.Equal(25.0, (double)Get(HotFolders, id)["outputFrameRate"]);
             cut.WaitForAssertion(() => Assert.Contains("Convert framerate to 25.00fps", cut.Markup), TimeSpan.FromSeconds(10));
+            Assert.Equal(4, rows.Single().maxAttempts);
 
             File.WriteAllText(Path.Combine(root, "in", "clip.mp4"), "video");
             using (Process watcher = Start("qHotFolderRun"))

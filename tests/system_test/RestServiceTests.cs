@@ -43,6 +43,34 @@ namespace system_test
             Assert.Contains(message, response.Text());
         }
 
+        [Theory]
+        [InlineData(Tasks)]
+        [InlineData(HotFolders)]
+        public void TheValidExampleThatARefusalShowsIsAccepted(string url)
+        {
+            string refusal = Send(HttpMethod.Post, url, "{}").Text();
+            string example = refusal.Substring(refusal.IndexOf("Valid example: ") + "Valid example: ".Length);
+
+            HttpResponseMessage response = Send(HttpMethod.Post, url, example);
+            Send(HttpMethod.Delete, url + "/" + response.Text());
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        }
+
+        [Fact]
+        public void AFailingRequestIsAServerErrorAndTheServiceGoesOn()
+        {
+            string db = Path.Combine(dbMngLib.APIUrls.GetDbPath(), "db-settings.sqlite");
+            byte[] stored = File.ReadAllBytes(db);
+            File.WriteAllText(db, new string('x', 4096));
+            HttpResponseMessage failed = Send(HttpMethod.Get, Settings);
+            File.WriteAllBytes(db, stored);
+
+            Assert.Equal(HttpStatusCode.InternalServerError, failed.StatusCode);
+            Assert.Contains("Unexpected error", failed.Text());
+            Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Get, Settings).StatusCode);
+        }
+
         [Fact]
         public void HotFolderServiceStoresUpdatesAndDeletesHotFolders()
         {

@@ -43,6 +43,24 @@ namespace system_test
         }
 
         [Fact]
+        public void AFailedRefreshKeepsTheTasksShown()
+        {
+            DeleteAll(Tasks);
+            Post(Tasks, new { taskType = "DummyTask", sourceFilename = "a", outputFilename = "/out/kept.mov" });
+            using WebUI ui = new WebUI();
+            var cut = ui.Context.Render<TaskList>();
+            cut.WaitForAssertion(() => Assert.Contains("/out/kept.mov", cut.Markup));
+
+            Set(cut.Instance, "apiUrlTasks", Tasks + "/no-such-list");
+            Set(cut.Instance, "dataUpdateRequested", true);
+            Until(() => !Get<bool>(cut.Instance, "dataUpdateRequested"), 10);
+
+            Assert.Single(Get<System.Collections.ObjectModel.ObservableCollection<qWebUI.TaskData>>(cut.Instance, "TaskDataList"));
+            Assert.Contains("/out/kept.mov", cut.Markup);
+            DeleteAll(Tasks);
+        }
+
+        [Fact]
         public void CreateTasksNeedsALicenceAndThenPostsOneTaskPerSource()
         {
             DeleteAll(Tasks);
@@ -125,10 +143,10 @@ namespace system_test
             var rows = Get<System.Collections.ObjectModel.ObservableCollection<qWebUI.TaskData>>(cut.Instance, "TaskDataList");
             void Select(string id) => Call(cut.Instance, "SelectedItemsChanged", new HashSet<qWebUI.TaskData>(rows.Where(r => r.Id == id)));
 
-            Select(failed);
+            // a running task is left as it is, and the other selected tasks restart
+            Call(cut.Instance, "SelectedItemsChanged", new HashSet<qWebUI.TaskData>(rows.OrderBy(r => r.Id != running)));
             Call(cut.Instance, "OnRestartSelectedTasks");
             Select(running);
-            Call(cut.Instance, "OnRestartSelectedTasks");
             Assert.Equal("queue", (string)Get(Tasks, failed)["status"]);
             Assert.Equal(0, (double)Get(Tasks, failed)["progressPct"]);
             Assert.Equal("running", (string)Get(Tasks, running)["status"]);

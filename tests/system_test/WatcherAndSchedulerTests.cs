@@ -58,6 +58,7 @@ namespace system_test
             string deleting = Post(Tasks, new { taskType = "DummyTask", sourceFilename = "a", outputFilename = "b", status = "deleting" });
             string stalled = Post(Tasks, new { taskType = "DummyTask", sourceFilename = "a", outputFilename = "b", status = "running", dtLastProgressSet = DateTime.Now.AddMinutes(-20).ToString() });
             string running = Post(Tasks, new { taskType = "DummyTask", sourceFilename = "a", outputFilename = "b", status = "running", dtLastProgressSet = DateTime.Now.ToString() });
+            string unreported = Post(Tasks, new { taskType = "DummyTask", sourceFilename = "a", outputFilename = "b", status = "running" });
             string done = Post(Tasks, new { taskType = "DummyTask", sourceFilename = doneSource, outputFilename = "b", status = "task-done", sourceCompletionFolder = NewFolder("completed") });
             string error = Post(Tasks, new { taskType = "DummyTask", sourceFilename = errorSource, outputFilename = "b", status = "task-error", sourceErrorFolder = NewFolder("failed") });
             using Process scheduler = Start("qTaskRun");
@@ -70,6 +71,7 @@ namespace system_test
                 Assert.DoesNotContain(deleting, List(Tasks));
                 Assert.Equal("Task stall detected", (string)Get(Tasks, stalled)["error"]);
                 Assert.Equal("running", (string)Get(Tasks, running)["status"]);
+                Assert.Equal("running", (string)Get(Tasks, unreported)["status"]);
                 Assert.True(File.Exists(Path.Combine((string)Get(Tasks, done)["sourceCompletionFolder"], "done.mp4")));
                 Assert.Equal("all-error", (string)Get(Tasks, error)["status"]);
                 Assert.True(File.Exists(Path.Combine((string)Get(Tasks, error)["sourceErrorFolder"], "error.mp4")));
@@ -79,6 +81,85 @@ namespace system_test
             {
                 scheduler.Kill();
                 DeleteAll(Tasks);
+            }
+        }
+
+        [Fact]
+        public void SchedulerKeepsReadingWhatItsRunnerWrites()
+        {
+            // the scheduler beside a runner that writes far more than a pipe holds before it ends
+            string folder = NewFolder();
+            foreach (string file in Directory.GetFiles(PublishFolder)) File.CreateSymbolicLink(Path.Combine(folder, Path.GetFileName(file)), file);
+            File.Delete(Path.Combine(folder, "qTaskRun.dll"));
+            File.Copy(Path.Combine(PublishFolder, "qTaskRun.dll"), Path.Combine(folder, "qTaskRun.dll"));
+            string runner = Path.Combine(folder, "DoTaskFromID"), ended = Path.Combine(folder, "ended");
+            File.Delete(runner);
+            File.WriteAllText(runner, $"#!/bin/sh\nseq 200000\ntouch \"{ended}\"\n");
+            File.SetUnixFileMode(runner, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            string settings = Post(Settings, new { taskSlots = "1" });
+            Post(Tasks, new { taskType = "DummyTask", sourceFilename = "a", outputFilename = "b" });
+            using Process scheduler = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(folder, "qTaskRun.dll")}\"") { RedirectStandardOutput = true });
+            scheduler.BeginOutputReadLine();
+            try
+            {
+                Until(() => File.Exists(ended), 30);
+            }
+            finally
+            {
+                scheduler.Kill();
+                DeleteAll(Tasks);
+                Send(HttpMethod.Delete, Settings + "/" + settings);
+            }
+        }
+
+        [Fact]
+        public void AFileThatCannotBeCopiedStaysWhereItWas()
+        {
+            string source = Path.Combine(NewFolder(), "clip.mp4"), destination = NewFolder();
+            File.WriteAllText(source, "video");
+            Directory.CreateDirectory(Path.Combine(destination, "clip.mp4"));
+
+            Assert.Equal("", dbMngLib.FileMover.MoveOrCopyFile(source, destination, true));
+            Assert.True(File.Exists(source));
+        }
+    }
+
+    public class WatcherWithoutTasksServiceTests
+    {
+        [Fact]
+        public void WatcherPutsTheFileBackWhileTheTasksServiceIsDownAndQueuesItLater()
+        {
+            string root = NewFolder();
+            foreach (string name in new[] { "in", "proc", "out" }) Directory.CreateDirectory(Path.Combine(root, name));
+            using Process hotFolders = Start("hotfoldersREST");
+            WaitForPort(1888);
+            string hotFolder = Post(HotFolders, new { sourceInboxFolder = Path.Combine(root, "in"), sourceProcessingFolder = Path.Combine(root, "proc"), sourceCompletionFolder = "", sourceErrorFolder = "", outputFolder = Path.Combine(root, "out"), taskType = "DummyTask" });
+            string source = Path.Combine(root, "in", "clip.mp4"), moved = Path.Combine(root, "proc", "clip.mp4");
+            File.WriteAllText(source, "video");
+            using Process watcher = Start("qHotFolderRun");
+            Process tasks = null;
+            try
+            {
+                // two rounds of the watcher: the file is stable, but no task can be posted
+                Thread.Sleep(30000);
+                Assert.True(File.Exists(source));
+                Assert.False(File.Exists(moved));
+
+                tasks = Start("tasksREST");
+                WaitForPort(1877);
+                Until(() => List(Tasks).Any(id => (string)Get(Tasks, id)["sourceFilename"] == moved), 30);
+                Assert.True(File.Exists(moved));
+            }
+            finally
+            {
+                watcher.Kill();
+                Send(HttpMethod.Delete, HotFolders + "/" + hotFolder);
+                hotFolders.Kill();
+                if (tasks != null)
+                {
+                    DeleteAll(Tasks);
+                    tasks.Kill();
+                }
             }
         }
     }

@@ -12,7 +12,7 @@ namespace videotask_test
         {
             string folder = Media.NewFolder();
             string clip = Media.MakeClip(folder, audioTracks: 2);
-            List<string> audio = new List<string> { Path.Combine(folder, "a0.wav"), Path.Combine(folder, "a1.wav") };
+            List<string> audio = new List<string> { Path.Combine(folder, "audio 0.wav"), Path.Combine(folder, "audio 1.wav") };
 
             new VideoFrameExtractor(Media.Logger, null, false).ExtractFramesAndAudioTracks("ffmpeg", clip, false, out bool isVFR, 0, -1, folder, audio, 1.25, 100, 0, 10);
 
@@ -31,6 +31,17 @@ namespace videotask_test
             Assert.Equal(100, motion.Count);
             List<int> staticFrames = motion.Where(m => m.IsStatic()).Select(m => m.frameIndex).ToList();
             Assert.Equal(Enumerable.Range(50, 25).ToList(), staticFrames);
+        }
+
+        [Fact]
+        public void AnInterlacedRangeCountsSourceFramesAndGivesTwoFramesForEach()
+        {
+            string folder = Media.NewFolder();
+            string clip = Media.MakeClip(folder);
+
+            new VideoFrameExtractor(Media.Logger, null, false).ExtractFramesAndAudioTracks("ffmpeg", clip, true, out bool isVFR, 10, 19, folder, new List<string>(), 1, 100, 0, 10);
+
+            Assert.Equal(20, Directory.GetFiles(folder, "frame*.jpg").Length);
         }
 
         [OpenCvFact]

@@ -13,18 +13,35 @@ namespace videotask_test
             string folder = Media.NewFolder();
             string clip = Media.MakeClip(folder);
             s3Utils s3 = new s3Utils();
-            Assert.True((await s3.UploadFileAsync(Servers.Bucket, "in/clip.mp4", clip, Servers.Region, "test", "test", null, 0, 1, Media.Logger)).Success);
+            Assert.True((await s3.UploadFileAsync(Servers.Bucket, "in/my clip.mp4", clip, Servers.Region, "test", "test", null, 0, 1, Media.Logger)).Success);
             RecordingReporter reporter = new RecordingReporter();
             TaskRunFRC runner = new TaskRunFRC(reporter.AsReporters());
             runner.SetAWSInfo("test", "test", Servers.Region);
 
-            int result = await runner.RunTask($"s3://{Servers.Bucket}/in/clip.mp4", $"s3://{Servers.Bucket}/out/clip.mov", 50, new TaskRunFRCOptions(), new string[0], Media.Logger);
+            int result = await runner.RunTask($"s3://{Servers.Bucket}/in/my clip.mp4", $"s3://{Servers.Bucket}/out/my clip.mov", 50, new TaskRunFRCOptions(), new string[0], Media.Logger);
 
             Assert.Empty(reporter.Errors);
             Assert.Equal(0, result);
             string downloaded = Path.Combine(folder, "back.mov");
-            Assert.True((await s3.DownloadFileAsync(Servers.Bucket, "out/clip.mov", downloaded, Servers.Region, "test", "test", reporter, 0, 1, Media.Logger)).Success);
+            Assert.True((await s3.DownloadFileAsync(Servers.Bucket, "out/my clip.mov", downloaded, Servers.Region, "test", "test", reporter, 0, 1, Media.Logger)).Success);
             Assert.InRange(Media.CountFrames(downloaded), 197, 203);
+        }
+
+        [OpenCvTheory]
+        [InlineData("FRC")]
+        [InlineData("TimeReduction")]
+        public async Task AnS3UploadThatFailsFailsTheRun(string taskType)
+        {
+            string clip = Media.MakeClip(Media.NewFolder());
+            RecordingReporter reporter = new RecordingReporter();
+            string output = "s3://no-such-bucket/out.mov";
+
+            Task<int> run = taskType == "FRC"
+                ? new TaskRunFRC(reporter.AsReporters()).RunTask(clip, output, 50, new TaskRunFRCOptions(), new string[0], Media.Logger)
+                : new TaskRunTimeReduction(reporter.AsReporters()).RunTask(clip, output, 0.5, new TaskRunTimeReductionOptions(), new string[0], Media.Logger);
+
+            await Assert.ThrowsAnyAsync<Exception>(() => run);
+            Assert.Contains("no-such-bucket", Assert.Single(reporter.Errors));
         }
 
         [Fact]

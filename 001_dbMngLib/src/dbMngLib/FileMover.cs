@@ -30,7 +30,7 @@ namespace dbMngLib
 
         /// <summary>
         /// Returns the final path, or "" when the destination is empty, the name is taken, or the
-        /// copy fallback ran.
+        /// copy fallback could not copy the file.
         /// </summary>
         public static string MoveOrCopyFile(string sourceFile, string destinationFolder, bool makeUniqueIfNeeded)
         {
@@ -64,33 +64,43 @@ namespace dbMngLib
             catch (IOException)
             {
                 // If move fails with an I/O error, attempt to copy the file
-                CopyFile(sourceFile, destinationFolder);
+                string copiedPath = CopyFile(sourceFile, destinationFolder, makeUniqueIfNeeded);
 
-                // Delete the source file after copying
-                File.Delete(sourceFile);
+                // Delete the source file only once it was copied
+                if (copiedPath != "")
+                {
+                    File.Delete(sourceFile);
+                }
+                return copiedPath;
             }
-            return "";
         }
 
-        private static void CopyFile(string sourceFile, string destinationFolder)
+        private static string CopyFile(string sourceFile, string destinationFolder, bool makeUniqueIfNeeded)
         {
             try
             {
                 string fileName = Path.GetFileName(sourceFile);
                 string targetPath = Path.Combine(destinationFolder, fileName);
 
+                if (makeUniqueIfNeeded)
+                {
+                    targetPath = GetUniqueFileName(targetPath);
+                }
+
                 if (File.Exists(targetPath))
                 {
                     Console.WriteLine("A file with the same name already exists in the destination folder.");
-                    return;
+                    return "";
                 }
 
                 File.Copy(sourceFile, targetPath);
+                return targetPath;
             }
             catch (Exception ex)
             {
                 Console.WriteLine("Error while copying the file: " + ex.Message);
             }
+            return "";
         }
 
     }

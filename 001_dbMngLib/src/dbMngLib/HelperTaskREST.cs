@@ -137,9 +137,10 @@ namespace dbMngLib
         {
             string timeString = GetJsonValue(baseUrl, taskID, "dtLastProgressSet", logger);
             DateTime ret = DateTime.Now;
-            // A failed TryParse sets ret to DateTime.MinValue, overwriting the earlier
-            // DateTime.Now.
-            DateTime.TryParse(timeString, out ret);
+            if (!DateTime.TryParse(timeString, out ret))
+            {
+                ret = DateTime.Now;
+            }
             return ret;
         }
 
@@ -212,10 +213,10 @@ namespace dbMngLib
             try
             {
                 // Create an instance of HttpClient
-                HttpClient httpClient = new HttpClient();
+                using HttpClient httpClient = new HttpClient();
 
                 // Send a DELETE request to the API and wait for the response
-                HttpResponseMessage response = httpClient.DeleteAsync(url).Result;
+                using HttpResponseMessage response = httpClient.DeleteAsync(url).Result;
 
                 if (response.IsSuccessStatusCode)
                 {

@@ -80,7 +80,10 @@ namespace dbmng
             }
         }
 
-        public void ModifyEntry(string entryId, string newJsonData)
+        /// <summary>
+        /// Returns the number of entries changed: 0 when no entry has this ID.
+        /// </summary>
+        public int ModifyEntry(string entryId, string newJsonData)
         {
             using (var connection = new SqliteConnection(_connectionString))
             {
@@ -90,7 +93,7 @@ namespace dbmng
                     command.CommandText = "UPDATE YourTable SET JsonData = @JsonData WHERE EntryID = @EntryID";
                     command.Parameters.AddWithValue("@JsonData", newJsonData);
                     command.Parameters.AddWithValue("@EntryID", entryId);
-                    command.ExecuteNonQuery();
+                    return command.ExecuteNonQuery();
                 }
             }
         }

@@ -168,7 +168,7 @@ namespace dbmng
            
             string expectedPathForPut = "/" + _resourceName + "/";
 
-            if (request.Url.AbsolutePath.StartsWith(expectedPathForPut))
+            if (request.Url.AbsolutePath.StartsWith(expectedPathForPut) && request.Url.Segments.Length > 2)
             {
                 var entryId = request.Url.Segments[2];
                 using (var reader = new StreamReader(request.InputStream))
@@ -185,7 +185,13 @@ namespace dbmng
                         return;
                     }
                     newData = _jsonItemValidator.GetDataWithAllFields(newData);
-                    _db.ModifyEntry(entryId, newData);
+                    if (_db.ModifyEntry(entryId, newData) == 0)
+                    {
+                        response.StatusCode = (int)HttpStatusCode.NotFound;
+                        responseString = "Entry not found.";
+                        _logger.LogMessage(LoggerMod.Level.Error, "PUT not found for ID " + entryId);
+                        return;
+                    }
                     responseString = "Modified " + entryId;
                     response.ContentType = "text/plain";
                     _logger.LogMessage(LoggerMod.Level.Info, "PUT modified resource, ID: " + entryId); 
@@ -204,7 +210,7 @@ namespace dbmng
             HttpListenerRequest request = context.Request;
             string expectedPathForDelete = "/" + _resourceName + "/";
 
-            if (request.Url.AbsolutePath.StartsWith(expectedPathForDelete))
+            if (request.Url.AbsolutePath.StartsWith(expectedPathForDelete) && request.Url.Segments.Length > 2)
             {
                 var entryId = request.Url.Segments[2];
                 try
@@ -285,6 +291,7 @@ namespace dbmng
             {
                 Console.WriteLine("exception, "+ request.HttpMethod + ", " + request.Url.AbsolutePath.ToString());
                 Console.WriteLine( ex.Message);
+                response.StatusCode = (int)HttpStatusCode.InternalServerError;
                 responseString = "Unexpected error: "+ ex.Message;
                 _logger.LogMessage(LoggerMod.Level.Error, ex.Message);
                 _logger.LogMessage(LoggerMod.Level.Error, ex.StackTrace);
@@ -295,12 +302,20 @@ namespace dbmng
             //-------------------------------
             _logger.LogMessage(LoggerMod.Level.Detail, "httpResponse: " + responseString);
             var buffer = Encoding.UTF8.GetBytes(responseString);
-            response.ContentLength64 = buffer.Length;
-            using (var output = response.OutputStream)
+            try
             {
-                output.Write(buffer, 0, buffer.Length);
+                response.ContentLength64 = buffer.Length;
+                using (var output = response.OutputStream)
+                {
+                    output.Write(buffer, 0, buffer.Length);
+                }
+                response.Close();
             }
-            response.Close();
+            catch (Exception ex)
+            {
+                // the client went away before the response was written; the server goes on
+                _logger.LogMessage(LoggerMod.Level.Error, "Failed to send the response: " + ex.Message);
+            }
         }
 
         public void Stop()

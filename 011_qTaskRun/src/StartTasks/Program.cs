@@ -60,6 +60,8 @@ namespace StartTasks
                 Process p = new Process();
                 p.StartInfo = psi;
                 bool ret = p.Start();
+                // the runner's output is read as it comes, so a full pipe never blocks it
+                p.BeginOutputReadLine();
                 logger.LogMessage(LoggerMod.Level.INFO, "Proc start ret: " + ret.ToString());
                 int pid = 0;
                 for(int i = 0; i < 100; i++)
@@ -113,7 +115,7 @@ namespace StartTasks
                 {
                     try
                     {
-                        Process proc = Process.GetProcessById(processID);
+                        using Process proc = Process.GetProcessById(processID);
                         if(! proc.HasExited)
                         {
                             logger.LogMessage(LoggerMod.Level.INFO, "process has not exited, try to kill it");
@@ -145,7 +147,7 @@ namespace StartTasks
                 {
                     try
                     {
-                        Process proc = Process.GetProcessById(processID);
+                        using Process proc = Process.GetProcessById(processID);
                         if(! proc.HasExited)
                         {
                             logger.LogMessage(LoggerMod.Level.INFO, "process has not exited, try to kill it");
@@ -181,7 +183,7 @@ namespace StartTasks
                     {
                         try
                         {
-                            Process proc = Process.GetProcessById(processID);
+                            using Process proc = Process.GetProcessById(processID);
                             if(! proc.HasExited)
                             {
                                 proc.Kill();

@@ -182,8 +182,10 @@ namespace qWebUI.Pages
                 isUpdating = true;
             }
             ObservableCollection<HotFolderData> newHotFolderList = await HotFoldersUtils.FetchHotFoldersAsync(apiUrlHotfolders);
-            HotFoldersUtils.UpdateHotFolderList(HotFolderList, newHotFolderList);
-            InvokeAsync(() => { StateHasChanged(); });
+            if (newHotFolderList != null)
+            {
+                await InvokeAsync(() => { HotFoldersUtils.UpdateHotFolderList(HotFolderList, newHotFolderList); StateHasChanged(); });
+            }
 
             dataUpdateRequested = false;
             updateCount = 0;
@@ -192,7 +194,7 @@ namespace qWebUI.Pages
 
         protected override async Task OnInitializedAsync()
         {
-            HotFolderList = await HotFoldersUtils.FetchHotFoldersAsync(apiUrlHotfolders);
+            HotFolderList = await HotFoldersUtils.FetchHotFoldersAsync(apiUrlHotfolders) ?? new ObservableCollection<HotFolderData>();
             dataUpdateTimer = new System.Threading.Timer(UpdateData, null, 0, 500);
             IsFRCOnly = MiscUtils.RegistryKeyExists(RegistryHive.LocalMachine, @"SOFTWARE\callaRia\FRC", "fct");
         }

@@ -20,7 +20,15 @@ namespace qWebUI.Pages
         {
             // The script rejects when nothing is picked, so this await throws in that case rather
             // than returning null.
-            var fileInfo = await JSRuntime.InvokeAsync<FileInfo>("blazorGetFileName");
+            FileInfo fileInfo;
+            try
+            {
+                fileInfo = await JSRuntime.InvokeAsync<FileInfo>("blazorGetFileName");
+            }
+            catch (JSException)
+            {
+                return;
+            }
 
             if (fileInfo != null)
             {
@@ -31,7 +39,15 @@ namespace qWebUI.Pages
 
         private async Task SelectFiles()
         {
-            var fileInfos = await JSRuntime.InvokeAsync<FileInfo[]>("blazorGetFileNames");
+            FileInfo[] fileInfos;
+            try
+            {
+                fileInfos = await JSRuntime.InvokeAsync<FileInfo[]>("blazorGetFileNames");
+            }
+            catch (JSException)
+            {
+                return;
+            }
 
             if (fileInfos != null)
             { 

@@ -145,7 +145,7 @@ namespace qWebUI.Pages
                 var content = new StringContent(taskJson, Encoding.UTF8, "application/json");
 
                 // Get Settings
-                HttpClient httpClient = new HttpClient();
+                using HttpClient httpClient = new HttpClient();
                 string content1 = httpClient.GetStringAsync(apiUrlSettings).Result;
                 // The service's root address returns a list of setting identifiers, and each one
                 // is fetched separately.
@@ -208,7 +208,7 @@ namespace qWebUI.Pages
                 InitializeLicenseInfo();
 
                 // Get Settings
-                HttpClient httpClient = new HttpClient();
+                using HttpClient httpClient = new HttpClient();
                 // Reading back the stored value through the EncodingSlots setter also writes it
                 // back to the service.
                 string content1 = await httpClient.GetStringAsync(apiUrlSettings);
@@ -236,6 +236,7 @@ namespace qWebUI.Pages
             }
             catch (Exception e)
             {
+                Logger.LogMessage(LoggerMod.Level.Error, "Exception when reading encoding slots: " + e.Message);
             }
         }
 

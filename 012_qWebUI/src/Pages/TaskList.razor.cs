@@ -219,7 +219,7 @@ namespace qWebUI.Pages
                 HttpContent content = new StringContent(postData, Encoding.UTF8, "application/json");
 
                 //------
-                var client = new System.Net.Http.HttpClient();
+                using var client = new System.Net.Http.HttpClient();
                 // Blocking on .Result makes the dialog wait for each POST in turn. Failures are
                 // only logged, and the user is not told.
                 var response = client.PostAsync(apiUrlTasks, content).Result;
@@ -259,7 +259,7 @@ namespace qWebUI.Pages
                 HttpContent content = new StringContent(postData, Encoding.UTF8, "application/json");
 
                 //------
-                var client = new System.Net.Http.HttpClient();
+                using var client = new System.Net.Http.HttpClient();
                 var response = client.PostAsync(apiUrlTasks, content).Result;
 
                 if (response.IsSuccessStatusCode)
@@ -293,7 +293,7 @@ namespace qWebUI.Pages
                 HttpContent content = new StringContent(postData, Encoding.UTF8, "application/json");
 
                 //------
-                var client = new System.Net.Http.HttpClient();
+                using var client = new System.Net.Http.HttpClient();
                 var response = client.PostAsync(apiUrlTasks, content).Result;
 
                 if (response.IsSuccessStatusCode)
@@ -404,7 +404,7 @@ namespace qWebUI.Pages
                 string apiUrlTask = apiUrlTasks + "/" + td.Id;
                 try
                 {
-                    HttpClient client = new HttpClient();
+                    using HttpClient client = new HttpClient();
                     string response = client.GetStringAsync(apiUrlTask).Result;
 
                     TaskData tdNow = JsonConvert.DeserializeObject<TaskData>(response);
@@ -412,7 +412,7 @@ namespace qWebUI.Pages
                     // be up to a refresh interval old.
                     if (tdNow.status == "running")
                     {
-                        return;
+                        continue;
                     }
                     // Resetting the status to "queue" and the progress to 0 lets the service pick
                     // the task up again. The whole task object is sent back by PUT.
@@ -449,7 +449,7 @@ namespace qWebUI.Pages
                 string apiUrlTask = apiUrlTasks + "/" + td.Id;
                 try
                 {
-                    HttpClient client = new HttpClient();
+                    using HttpClient client = new HttpClient();
                     string response = client.GetStringAsync(apiUrlTask).Result;
 
                     TaskData tdNow = JsonConvert.DeserializeObject<TaskData>(response);
@@ -487,7 +487,7 @@ namespace qWebUI.Pages
                 string apiUrlTask = apiUrlTasks + "/" + td.Id;
                 try
                 {
-                    HttpClient client = new HttpClient();
+                    using HttpClient client = new HttpClient();
                     string response = client.GetStringAsync(apiUrlTask).Result;
 
                     TaskData tdNow = JsonConvert.DeserializeObject<TaskData>(response);
@@ -551,11 +551,12 @@ namespace qWebUI.Pages
             // isUpdating keeps a second tick from starting another fetch.
             ObservableCollection<TaskData> newTaskDataList = await TaskListUtils.FetchTaskDataAsync(apiUrlTasks);
             // Merging into the existing collection, rather than replacing it, keeps the grid bound
-            // to the same ObservableCollection instance.
-            TaskListUtils.UpdateTaskList(TaskDataList, newTaskDataList);
-            // The timer callback runs off the render thread, so the re-render is marshalled
-            // through InvokeAsync.
-            InvokeAsync(() => { StateHasChanged(); });
+            // to the same ObservableCollection instance. The timer callback runs off the render
+            // thread, so the merge and the re-render are marshalled through InvokeAsync.
+            if (newTaskDataList != null)
+            {
+                await InvokeAsync(() => { TaskListUtils.UpdateTaskList(TaskDataList, newTaskDataList); StateHasChanged(); });
+            }
 
             // These reset only after a completed fetch, so a request made during the fetch is
             // cleared along with it.
@@ -572,7 +573,7 @@ namespace qWebUI.Pages
 
             // The first list is loaded before the timer starts. TaskDataList stays null until
             // then, and the markup renders nothing while it is null.
-            TaskDataList = await TaskListUtils.FetchTaskDataAsync(apiUrlTasks);
+            TaskDataList = await TaskListUtils.FetchTaskDataAsync(apiUrlTasks) ?? new ObservableCollection<TaskData>();
 
             // A due time of 0 makes the first tick fire at once, but with updateCount starting at
             // 0 it does not fetch. The first timed refresh comes about 5 seconds later.
