@@ -184,7 +184,7 @@ namespace qWebUI.Pages
             ObservableCollection<HotFolderData> newHotFolderList = await HotFoldersUtils.FetchHotFoldersAsync(apiUrlHotfolders);
             if (newHotFolderList != null)
             {
-                await InvokeAsync(() => { HotFoldersUtils.UpdateHotFolderList(HotFolderList, newHotFolderList); StateHasChanged(); });
+                InvokeAsync(() => { HotFoldersUtils.UpdateHotFolderList(HotFolderList, newHotFolderList); StateHasChanged(); });
             }
 
             dataUpdateRequested = false;

@@ -555,7 +555,7 @@ namespace qWebUI.Pages
             // thread, so the merge and the re-render are marshalled through InvokeAsync.
             if (newTaskDataList != null)
             {
-                await InvokeAsync(() => { TaskListUtils.UpdateTaskList(TaskDataList, newTaskDataList); StateHasChanged(); });
+                InvokeAsync(() => { TaskListUtils.UpdateTaskList(TaskDataList, newTaskDataList); StateHasChanged(); });
             }
 
             // These reset only after a completed fetch, so a request made during the fetch is
