@@ -153,12 +153,12 @@ namespace DoTaskFromID
                 Console.WriteLine("Unhandled Exception: " + ex.Message);
                 if (_logger is not null)
                 {
-                    _logger.LogMessage(LoggerMod.Level.ERROR, "Unhandled exception: " + ex.Message);
+                    _logger.LogMessage(LoggerMod.Level.Error, "Unhandled exception: " + ex.Message);
                 }
                 Console.WriteLine(ex.StackTrace);
                 if (_logger is not null)
                 {
-                    _logger.LogMessage(LoggerMod.Level.ERROR, "stackTrace: " + ex.StackTrace);
+                    _logger.LogMessage(LoggerMod.Level.Error, "stackTrace: " + ex.StackTrace);
                 }
             }
 
@@ -206,15 +206,15 @@ namespace DoTaskFromID
                     return true;
                 }
                 errorMsg = message;
-                logger.LogMessage(LoggerMod.Level.ERROR, "Failed to validate license (1)");
-                logger.LogMessage(LoggerMod.Level.ERROR, message);
+                logger.LogMessage(LoggerMod.Level.Error, "Failed to validate license (1)");
+                logger.LogMessage(LoggerMod.Level.Error, message);
                 return false;
             }
             catch (Exception e)
             {
-                logger.LogMessage(LoggerMod.Level.ERROR, "Failed to validate license - " + e.Message);
+                logger.LogMessage(LoggerMod.Level.Error, "Failed to validate license - " + e.Message);
             }
-            logger.LogMessage(LoggerMod.Level.ERROR, "Failed to validate license (2)");
+            logger.LogMessage(LoggerMod.Level.Error, "Failed to validate license (2)");
             return false;
         }
 
@@ -232,7 +232,7 @@ namespace DoTaskFromID
             _logger = logger;
 
             // Logged at ERROR level so the start marker shows whatever log level is set.
-            logger.LogMessage(LoggerMod.Level.ERROR, "=======   Start of app   ========");
+            logger.LogMessage(LoggerMod.Level.Error, "=======   Start of app   ========");
 
             AppDomain currentDomain = AppDomain.CurrentDomain;
             // Registered after the logger is set so the handler can write to it.
@@ -253,11 +253,11 @@ namespace DoTaskFromID
                 // against.
                 if (parserResult.Errors.Count() > 0)
                 {
-                    logger.LogMessage(LoggerMod.Level.ERROR, "Internal error (bad command arguments)");
+                    logger.LogMessage(LoggerMod.Level.Error, "Internal error (bad command arguments)");
                     return 2;
                 }
                 taskID = parserResult.Value.TaskID;
-                logger.LogMessage(LoggerMod.Level.DEBUG, "taskID: " + taskID);
+                logger.LogMessage(LoggerMod.Level.Detail, "taskID: " + taskID);
 
                 // Create REST stuff
                 reporters.errorReporter = new ErrorReportToRestAPI(taskBaseUrl, taskID, logger);
@@ -287,8 +287,8 @@ namespace DoTaskFromID
 
                 string taskType = (string)root["taskType"];
 
-                logger.LogMessage(LoggerMod.Level.DEBUG, "taskType: " + taskType);
-                logger.LogMessage(LoggerMod.Level.DEBUG, "taskJson: " + projectJson);
+                logger.LogMessage(LoggerMod.Level.Detail, "taskType: " + taskType);
+                logger.LogMessage(LoggerMod.Level.Detail, "taskJson: " + projectJson);
 
                 bool fasterRefOnly = Utils.IsFRCOnly();
 
@@ -303,7 +303,7 @@ namespace DoTaskFromID
                     // attempt instead of being run.
                     if (fasterRefOnly)
                     {
-                        logger.LogMessage(LoggerMod.Level.ERROR, "Unexpected task type (not licensed): " + taskType);
+                        logger.LogMessage(LoggerMod.Level.Error, "Unexpected task type (not licensed): " + taskType);
                         SetEndTimeToCurrentTime(taskBaseUrl, taskID, logger);
                         IncreaseAttemptCounter(taskBaseUrl, taskID, logger);
                         SetTaskStatusToError(taskBaseUrl, taskID, logger);
@@ -321,7 +321,7 @@ namespace DoTaskFromID
                 }
                 else
                 {
-                    logger.LogMessage(LoggerMod.Level.ERROR, "Unexpected task type: " + taskType);
+                    logger.LogMessage(LoggerMod.Level.Error, "Unexpected task type: " + taskType);
                     SetEndTimeToCurrentTime(taskBaseUrl, taskID, logger);
                     IncreaseAttemptCounter(taskBaseUrl, taskID, logger);
                     SetTaskStatusToError(taskBaseUrl, taskID, logger);
@@ -332,7 +332,7 @@ namespace DoTaskFromID
             {
                 Console.WriteLine(x.Message);
                 Console.WriteLine(x.StackTrace);
-                logger.LogMessage(LoggerMod.Level.ERROR, x.Message);
+                logger.LogMessage(LoggerMod.Level.Error, x.Message);
                 // set task as failed in REST API (and inform it what the problem was)
                 reporters.errorReporter.SetErrorMessage(x.Message);
                 SetEndTimeToCurrentTime(taskBaseUrl, taskID, logger);

@@ -12,7 +12,7 @@ class Program
         Console.WriteLine("Hello, World!");
         LoggerMod logger = new(args);
         logger.InitLog("hotfoldersREST.log");
-        logger.LogMessage(LoggerMod.Level.Always, "=======   Start of app   ========");
+        logger.LogMessage(LoggerMod.Level.Error, "=======   Start of app   ========");
         HotFolderJsonValidator validator = new();
         // Adjust the path to where you want to store the database
         string dbPath = Path.Combine(APIUrls.GetDbPath(), "db-hotfolders.sqlite");

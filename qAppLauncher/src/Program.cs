@@ -12,7 +12,7 @@ namespace qAppLauncher
         {
             LoggerMod logger = new LoggerMod(args);
             logger.InitLog("appLauncher.log");
-            logger.LogMessage(LoggerMod.Level.Always, "=======   Start of app   ========");
+            logger.LogMessage(LoggerMod.Level.Error, "=======   Start of app   ========");
 
             AppStartAndMonitor appStartAndMonitor = new AppStartAndMonitor(logger);
             appStartAndMonitor.JustStartApps(new List<string> { Path.Combine(AppContext.BaseDirectory, "qCleanupOldTempFiles.dll") });

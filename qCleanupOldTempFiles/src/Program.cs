@@ -17,9 +17,9 @@ namespace qCleanupOldTempFiles
             if (exception != null)
             {
                 Console.WriteLine("Unhandled Exception: " + exception.Message);
-                _logger?.LogMessage(LoggerMod.Level.ERROR, $"Unhandled exception: {exception.Message}");
+                _logger?.LogMessage(LoggerMod.Level.Error, $"Unhandled exception: {exception.Message}");
                 Console.WriteLine(exception.StackTrace);
-                _logger?.LogMessage(LoggerMod.Level.ERROR, $"stackTrace: {exception.StackTrace}");
+                _logger?.LogMessage(LoggerMod.Level.Error, $"stackTrace: {exception.StackTrace}");
             }
             // Terminate the process
             Environment.Exit(1);
@@ -33,7 +33,7 @@ namespace qCleanupOldTempFiles
             _logger.InitLog("cleanupOldTempFiles.log");
 
             // The start marker is logged at ERROR level.
-            _logger.LogMessage(LoggerMod.Level.ERROR, "=======   Start of app   ========");
+            _logger.LogMessage(LoggerMod.Level.Error, "=======   Start of app   ========");
 
             // The handler is attached only after logging starts, so it can write to the log before
             // exiting with code 1.
@@ -41,7 +41,7 @@ namespace qCleanupOldTempFiles
 
             TaskRunFRC taskRunFRC = new(new Reporters());
             string? tempParent = TaskUtils.GetTaskRunTempFolderParent();
-            _logger.LogMessage(LoggerMod.Level.INFO, "parent temp folder: " + tempParent);
+            _logger.LogMessage(LoggerMod.Level.Info, "parent temp folder: " + tempParent);
             //? iterate over all subfolders in temp and delete them if they are older than 10 days
             string[] subfolders = Directory.GetDirectories(tempParent);
             foreach (string subfolder in subfolders)
@@ -58,18 +58,18 @@ namespace qCleanupOldTempFiles
                     {
                         Directory.Delete(subfolder, true);
                         Console.WriteLine("Deleted folder: " + subfolder);
-                        _logger.LogMessage(LoggerMod.Level.INFO, "Deleted folder: " + subfolder);
+                        _logger.LogMessage(LoggerMod.Level.Info, "Deleted folder: " + subfolder);
                     }
                     catch (Exception ex)
                     {
-                        _logger.LogMessage(LoggerMod.Level.ERROR, "Error deleting folder " + subfolder + ": " + ex.Message);
+                        _logger.LogMessage(LoggerMod.Level.Error, "Error deleting folder " + subfolder + ": " + ex.Message);
                     }
                 }
             }
             // The count covers every subfolder inspected, including ones kept or that failed to
             // delete.
             int itemsCount = subfolders.Count();
-            _logger.LogMessage(LoggerMod.Level.INFO, $"Inspected {itemsCount} subfolders");
+            _logger.LogMessage(LoggerMod.Level.Info, $"Inspected {itemsCount} subfolders");
         }
     }
 }

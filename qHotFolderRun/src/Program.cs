@@ -76,8 +76,8 @@ namespace qHotFolderRun
                 }
                 catch (Exception ex)
                 {
-                    logger.LogMessage(LoggerMod.Level.ERROR, "GetFoldersAndContents: exception for : " + hotFolderName);
-                    logger.LogMessage(LoggerMod.Level.ERROR, "GetFoldersAndContents: exception: " + ex.Message);
+                    logger.LogMessage(LoggerMod.Level.Error, "GetFoldersAndContents: exception for : " + hotFolderName);
+                    logger.LogMessage(LoggerMod.Level.Error, "GetFoldersAndContents: exception: " + ex.Message);
                 }
         }
             return listAllFoldersAndContents;
@@ -161,21 +161,21 @@ namespace qHotFolderRun
                     {
                         string responseContent = response.Content.ReadAsStringAsync().Result;
                         Console.WriteLine("POST request successful. Response: " + responseContent);
-                        logger.LogMessage(LoggerMod.Level.INFO, "POST request successful. Response: " + responseContent);
+                        logger.LogMessage(LoggerMod.Level.Info, "POST request successful. Response: " + responseContent);
                         return true;
                     }
                     else
                     {
                         Console.WriteLine($"POST request failed. Status Code: {response.StatusCode}");
-                        logger.LogMessage(LoggerMod.Level.ERROR, $"POST request failed. Status Code: {response.StatusCode}");
+                        logger.LogMessage(LoggerMod.Level.Error, $"POST request failed. Status Code: {response.StatusCode}");
                         string responseData = response.Content.ReadAsStringAsync().Result;
-                        logger.LogMessage(LoggerMod.Level.ERROR, "POST response: " + responseData);
+                        logger.LogMessage(LoggerMod.Level.Error, "POST response: " + responseData);
                     }
                 }
                 catch (Exception ex)
                 {
                     Console.WriteLine("An error occurred: " + ex.Message);
-                    logger.LogMessage(LoggerMod.Level.ERROR, "POST failed, exception: " + ex.Message);
+                    logger.LogMessage(LoggerMod.Level.Error, "POST failed, exception: " + ex.Message);
                 }
             }
             return false;
@@ -204,7 +204,7 @@ namespace qHotFolderRun
             {
                 try
                 {
-                    logger.LogMessage(LoggerMod.Level.INFO, "About to queue task for source " + listStableFiles[jj]);
+                    logger.LogMessage(LoggerMod.Level.Info, "About to queue task for source " + listStableFiles[jj]);
                    
                     string filenameTS = Path.GetFileName(listStableFiles[jj]);
                  
@@ -241,8 +241,8 @@ namespace qHotFolderRun
                 {
                     Console.WriteLine("Failed to create task for file " + listStableFiles[jj]);
                     Console.WriteLine(ex.Message);
-                    logger.LogMessage(LoggerMod.Level.ERROR, "Failed to create task for file " + listStableFiles[jj]);
-                    logger.LogMessage(LoggerMod.Level.ERROR, ex.Message);
+                    logger.LogMessage(LoggerMod.Level.Error, "Failed to create task for file " + listStableFiles[jj]);
+                    logger.LogMessage(LoggerMod.Level.Error, ex.Message);
                 }
             }
         }
@@ -258,12 +258,12 @@ namespace qHotFolderRun
                 Console.WriteLine("Unhandled Exception: " + ex.Message);
                 if (_logger != null)
                 {
-                    _logger.LogMessage(LoggerMod.Level.ERROR, "Unhandled exception: " + ex.Message);
+                    _logger.LogMessage(LoggerMod.Level.Error, "Unhandled exception: " + ex.Message);
                 }
                 Console.WriteLine(ex.StackTrace);
                 if (_logger != null)
                 {
-                    _logger.LogMessage(LoggerMod.Level.ERROR, "stackTrace: " + ex.StackTrace);
+                    _logger.LogMessage(LoggerMod.Level.Error, "stackTrace: " + ex.StackTrace);
                 }
             }
             Environment.Exit(1);
@@ -284,7 +284,7 @@ namespace qHotFolderRun
                 // Set up the global unhandled exception handler
                 AppDomain.CurrentDomain.UnhandledException += UnhandledExceptionHandler;
 
-                logger.LogMessage(LoggerMod.Level.ERROR, "=======   Start of app   ========");
+                logger.LogMessage(LoggerMod.Level.Error, "=======   Start of app   ========");
 
                 var allPrevFolderAndContents = new List<SingleFolderContents>();
 
@@ -324,9 +324,9 @@ namespace qHotFolderRun
 
                 Console.WriteLine("main prog exception: " + ex.Message);
                 Console.WriteLine(ex.StackTrace);
-                logger.LogMessage(LoggerMod.Level.ERROR, "Main prog exc: " + ex.Message);
+                logger.LogMessage(LoggerMod.Level.Error, "Main prog exc: " + ex.Message);
                 // StackTrace is set on a caught exception, which the `!` relies on.
-                logger.LogMessage(LoggerMod.Level.ERROR, ex.StackTrace!.ToString());
+                logger.LogMessage(LoggerMod.Level.Error, ex.StackTrace!.ToString());
                 return 1;
             }
 

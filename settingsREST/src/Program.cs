@@ -14,7 +14,7 @@ namespace dbmng
             LoggerMod logger = new LoggerMod(args);
             // The logger must be initialised before any message is logged.
             logger.InitLog("settingsRest.log");
-            logger.LogMessage(LoggerMod.Level.Always, "=======   Start of app   ========");
+            logger.LogMessage(LoggerMod.Level.Error, "=======   Start of app   ========");
 
             var jsonValidator = new SettingsJsonValidator();
             // The database file always lives in the shared database folder under a fixed name.

@@ -85,7 +85,7 @@ namespace taskLib
                         // download is still deleted on dispose. Only the latest path is kept, so
                         // each instance tracks one copy.
                         localDownloadedFile = Path.Combine(tempFolderToUse, filename);
-                        logger.LogMessage(dbmng.LoggerMod.Level.debug, "will download from s3 to " + localDownloadedFile);
+                        logger.LogMessage(dbmng.LoggerMod.Level.Detail, "will download from s3 to " + localDownloadedFile);
                        
                         await s3Utils.DownloadFileAsync(
                             bucketName,

@@ -428,7 +428,7 @@ namespace taskLib
 				return 2;
 			}
 
-            logger.LogMessage(Level.INFO, "getting source info");
+            logger.LogMessage(Level.Info, "getting source info");
 
             SourceFileInfo srcFileInfo = new SourceFileInfo();
 
@@ -476,7 +476,7 @@ namespace taskLib
                 Console.WriteLine("temp folder: " + tmpFolder);
 			}
 
-			logger.LogMessage(Level.INFO, "ready to process source");
+			logger.LogMessage(Level.Info, "ready to process source");
 
             try
             {
@@ -486,7 +486,7 @@ namespace taskLib
 
 				_reporters.progReporter.SetProgressPct(progPctSceneDetectionStart10);
 
-				logger.LogMessage(Level.INFO, "process source (2)");
+				logger.LogMessage(Level.Info, "process source (2)");
 
                 SceneChangeDetection sceneChangeDetection =
                     new SceneChangeDetection(logger, _reporters, _extraLogging);
@@ -500,7 +500,7 @@ namespace taskLib
                         ffmpegPath, srcFramesFilenamePattern, randName, srcFileInfo.durationInFrames,
                         progPctSceneDetectionStart10, progPctExportingStart15);
 
-				logger.LogMessage(Level.INFO, "process source (3)");
+				logger.LogMessage(Level.Info, "process source (3)");
 
                 MotionVectors mvec = new MotionVectors(logger);
                 if (_extraLogging)
@@ -512,7 +512,7 @@ namespace taskLib
                 if(_deleteTempFiles)
                     System.IO.File.Delete(randName);
 
-				logger.LogMessage(Level.INFO, "process source (4)");
+				logger.LogMessage(Level.Info, "process source (4)");
 
 				Console.WriteLine("\nStart Generating new frames...\n");
 
@@ -536,7 +536,7 @@ namespace taskLib
                 long fpsNumerator; long fpsDenominator;
                 timeGen.SetupFrameRateNumDen(srcFileInfo.frameRate, out fpsNumerator, out fpsDenominator);
 
-                logger.LogMessage(Level.INFO, "start final encode");
+                logger.LogMessage(Level.Info, "start final encode");
 
                 // Passes the source length in frames, not the reduced length.
                 int clipDurationInFrames = (int)(srcFileInfo.durationSec * srcFileInfo.frameRate);
@@ -579,14 +579,14 @@ namespace taskLib
 
 			bool taskSuccess = false;
 
-			logger.LogMessage(Level.INFO, "runTask/start");
-			logger.LogMessage(Level.INFO, "tmpFolder: " + tmpBaseFolder);
+			logger.LogMessage(Level.Info, "runTask/start");
+			logger.LogMessage(Level.Info, "tmpFolder: " + tmpBaseFolder);
 
 			// An S3 target is rendered to a uniquely named local file and uploaded in the finally
 			// block only when the run succeeded.
 			if (outputFile.StartsWith("s3://"))
             {
-				logger.LogMessage(Level.INFO, "runTask/s3 source, will localize");
+				logger.LogMessage(Level.Info, "runTask/s3 source, will localize");
                 s3OutputFile = outputFile;
                 outputFile = Path.Combine(tmpBaseFolder, "tmp" + System.Guid.NewGuid().ToString() + Path.GetFileName(outputFile));
             }
@@ -638,7 +638,7 @@ namespace taskLib
                     {
                         if (taskSuccess)
                         {
-                            logger.LogMessage(LoggerMod.Level.INFO, "runTask/finishing, upload to S3");
+                            logger.LogMessage(LoggerMod.Level.Info, "runTask/finishing, upload to S3");
 
                             // Parse the S3 URI
                             s3Utils s3u = new s3Utils();
@@ -669,7 +669,7 @@ namespace taskLib
                             }
 
                             _reporters.progReporter.SetProgressPct(100);
-                            logger.LogMessage(LoggerMod.Level.INFO, "runTask/finishing, upload to S3 done");
+                            logger.LogMessage(LoggerMod.Level.Info, "runTask/finishing, upload to S3 done");
                         }
                     }
                     finally
@@ -683,7 +683,7 @@ namespace taskLib
                 else
                 {
                     _reporters.progReporter.SetProgressPct(100);
-                    logger.LogMessage(LoggerMod.Level.INFO, "runTask/finishing");
+                    logger.LogMessage(LoggerMod.Level.Info, "runTask/finishing");
                 }
             }
         }

@@ -13,7 +13,7 @@ namespace dbmng
             LoggerMod wLog = new LoggerMod(args);
             wLog.InitLog("tasksREST.log");
 
-            wLog.LogMessage(LoggerMod.Level.TRC, "=======   Start of app   ========");
+            wLog.LogMessage(LoggerMod.Level.Detail, "=======   Start of app   ========");
 
             TaskJsonValidator wValidator = new TaskJsonValidator();
 
@@ -22,7 +22,7 @@ namespace dbmng
             string wListen = APIUrls.GetTasksURLNoResource();
 
             System.Console.WriteLine("listen to: " + wListen);
-            wLog.LogMessage(LoggerMod.Level.INF, "Starting app, listening to " + wListen + ", db: " + wDbPath);
+            wLog.LogMessage(LoggerMod.Level.Info, "Starting app, listening to " + wListen + ", db: " + wDbPath);
 
             // Tasks can be filtered by their "status" field, whose default is "queue".
             List<string> wListOfIDFilters = new List<string>();

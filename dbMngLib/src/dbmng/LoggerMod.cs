@@ -208,9 +208,7 @@ namespace dbmng
             Error, // Critical/fatal errors. Represents serious problems that indicate the system might crash.
             Warning, // Indicates that something unexpected or undesired happened, but the system can continue.
             Info, // Normal operational messages. Represents logs that highlight the progress of the application.
-            Detail, // Informational, that is just added detail.
-            // Names the callers also write, each an alias of one of the levels above.
-            ERROR = Error, Always = Error, INFO = Info, INF = Info, DEBUG = Detail, debug = Detail, TRC = Detail
+            Detail // Informational, that is just added detail.
         }
     }
 }

@@ -45,7 +45,7 @@ namespace StartTasks
         // appToStart: content from taskManagement.GetAppToStart
         private static void StartTask(string appToStart, string taskID, ITaskManagement taskManagement, LoggerMod logger)
         {
-            logger.LogMessage(LoggerMod.Level.INFO, "Start task ID "+taskID);
+            logger.LogMessage(LoggerMod.Level.Info, "Start task ID "+taskID);
             Console.WriteLine("start task "+taskID);
             try
             {
@@ -55,14 +55,14 @@ namespace StartTasks
                 psi.RedirectStandardOutput = true;
                 psi.UseShellExecute = false;
                 psi.CreateNoWindow = true;
-                logger.LogMessage(LoggerMod.Level.INFO, "task start args: " + psi.Arguments);
+                logger.LogMessage(LoggerMod.Level.Info, "task start args: " + psi.Arguments);
 
                 Process p = new Process();
                 p.StartInfo = psi;
                 bool ret = p.Start();
                 // the runner's output is read as it comes, so a full pipe never blocks it
                 p.BeginOutputReadLine();
-                logger.LogMessage(LoggerMod.Level.INFO, "Proc start ret: " + ret.ToString());
+                logger.LogMessage(LoggerMod.Level.Info, "Proc start ret: " + ret.ToString());
                 int pid = 0;
                 for(int i = 0; i < 100; i++)
                 {
@@ -73,7 +73,7 @@ namespace StartTasks
                     }
                     System.Threading.Thread.Sleep(100);
                 }
-                logger.LogMessage(LoggerMod.Level.INFO, "Start task with processID: "+pid.ToString()+ " for task: "+taskID);
+                logger.LogMessage(LoggerMod.Level.Info, "Start task with processID: "+pid.ToString()+ " for task: "+taskID);
 
                 taskManagement.WriteProcessID(pid, taskID, logger);
                 taskManagement.SetTaskAsStarting(taskID, logger);
@@ -82,7 +82,7 @@ namespace StartTasks
             catch(Exception e)
             {
                 Console.WriteLine("failed to start app, " + e.Message);
-                logger.LogMessage(LoggerMod.Level.ERROR, "Failed to start app: " + e.Message);
+                logger.LogMessage(LoggerMod.Level.Error, "Failed to start app: " + e.Message);
             }
         }
 
@@ -107,9 +107,9 @@ namespace StartTasks
             for(int i = 0; i < ll.Count; i++)
             {
                 string taskID = ll[i];
-                logger.LogMessage(LoggerMod.Level.INFO, "will try to cancel task ID "+taskID);
+                logger.LogMessage(LoggerMod.Level.Info, "will try to cancel task ID "+taskID);
                 int processID = taskManagement.GetProcessID(taskID, logger);
-                logger.LogMessage(LoggerMod.Level.INFO, "processID "+processID.ToString() + " for task ID "+taskID);
+                logger.LogMessage(LoggerMod.Level.Info, "processID "+processID.ToString() + " for task ID "+taskID);
 
                 if(processID != 0)
                 {
@@ -118,13 +118,13 @@ namespace StartTasks
                         using Process proc = Process.GetProcessById(processID);
                         if(! proc.HasExited)
                         {
-                            logger.LogMessage(LoggerMod.Level.INFO, "process has not exited, try to kill it");
+                            logger.LogMessage(LoggerMod.Level.Info, "process has not exited, try to kill it");
                             proc.Kill();
                         }
                     }
                     catch(Exception e)
                     {
-                        logger.LogMessage(LoggerMod.Level.ERROR, "Unable to kill process ID "+processID.ToString()+ " for task "+taskID + " - "+e.Message);
+                        logger.LogMessage(LoggerMod.Level.Error, "Unable to kill process ID "+processID.ToString()+ " for task "+taskID + " - "+e.Message);
                     }
                 }
                 taskManagement.SetTaskError(taskID, "Task was cancelled", logger);
@@ -139,9 +139,9 @@ namespace StartTasks
             for(int i = 0; i < ll.Count; i++)
             {
                 string taskID = ll[i];
-                logger.LogMessage(LoggerMod.Level.INFO, "will try to delete task ID "+taskID);
+                logger.LogMessage(LoggerMod.Level.Info, "will try to delete task ID "+taskID);
                 int processID = taskManagement.GetProcessID(taskID, logger);
-                logger.LogMessage(LoggerMod.Level.INFO, "processID "+processID.ToString() + " for task ID "+taskID);
+                logger.LogMessage(LoggerMod.Level.Info, "processID "+processID.ToString() + " for task ID "+taskID);
 
                 if(processID != 0)
                 {
@@ -150,13 +150,13 @@ namespace StartTasks
                         using Process proc = Process.GetProcessById(processID);
                         if(! proc.HasExited)
                         {
-                            logger.LogMessage(LoggerMod.Level.INFO, "process has not exited, try to kill it");
+                            logger.LogMessage(LoggerMod.Level.Info, "process has not exited, try to kill it");
                             proc.Kill();
                         }
                     }
                     catch(Exception e)
                     {
-                        logger.LogMessage(LoggerMod.Level.ERROR, "Unable to kill process ID " + processID.ToString() + " for task " + taskID + " - " + e.Message);
+                        logger.LogMessage(LoggerMod.Level.Error, "Unable to kill process ID " + processID.ToString() + " for task " + taskID + " - " + e.Message);
                     }
                 }
                 taskManagement.DeleteTask(taskID, logger);
@@ -177,7 +177,7 @@ namespace StartTasks
                 if (ts.TotalMinutes > nbmin)
                 {
                     // now kill the stalled task
-                    logger.LogMessage(LoggerMod.Level.INFO, "timeout detected for task " + taskID);
+                    logger.LogMessage(LoggerMod.Level.Info, "timeout detected for task " + taskID);
                     int processID = taskManagement.GetProcessID(taskID, logger);
                     if(processID != 0)
                     {
@@ -191,7 +191,7 @@ namespace StartTasks
                         }
                         catch(Exception e)
                         {
-                            logger.LogMessage(LoggerMod.Level.ERROR, "Unable to kill stalled process ID "+processID.ToString()+ " for task "+taskID + " - "+e.Message);
+                            logger.LogMessage(LoggerMod.Level.Error, "Unable to kill stalled process ID "+processID.ToString()+ " for task "+taskID + " - "+e.Message);
                         }
                     }
                     taskManagement.SetTaskError(taskID, "Task stall detected", logger);
@@ -228,12 +228,12 @@ namespace StartTasks
                 Console.WriteLine("Unhandled Exception: " + ex.Message);
                 if(_logger != null)
                 {
-                    _logger.LogMessage(LoggerMod.Level.ERROR, "Unhandled exception: "+ex.Message);
+                    _logger.LogMessage(LoggerMod.Level.Error, "Unhandled exception: "+ex.Message);
                 }
                 Console.WriteLine(ex.StackTrace);
                 if(_logger != null)
                 {
-                    _logger.LogMessage(LoggerMod.Level.ERROR, "stackTrace: "+ex.StackTrace);
+                    _logger.LogMessage(LoggerMod.Level.Error, "stackTrace: "+ex.StackTrace);
                 }
             }
             Environment.Exit(1);
@@ -250,7 +250,7 @@ namespace StartTasks
             logger.InitLog("taskRun.log");
             _logger = logger;
            
-            logger.LogMessage(LoggerMod.Level.ERROR, "=======   Start of app   ========");
+            logger.LogMessage(LoggerMod.Level.Error, "=======   Start of app   ========");
 
 
             int nbLoopDone = 0; 
@@ -283,9 +283,9 @@ namespace StartTasks
                 catch (Exception e)
                 {
                     Console.WriteLine(e.Message);
-                    logger.LogMessage(LoggerMod.Level.ERROR, "main exception: " + e.Message);
+                    logger.LogMessage(LoggerMod.Level.Error, "main exception: " + e.Message);
                     Console.WriteLine(e.StackTrace.ToString());
-                    logger.LogMessage(LoggerMod.Level.ERROR, e.StackTrace);
+                    logger.LogMessage(LoggerMod.Level.Error, e.StackTrace);
                     return 1;
                 }
 
