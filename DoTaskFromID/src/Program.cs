@@ -290,7 +290,7 @@ namespace DoTaskFromID
                 logger.LogMessage(LoggerMod.Level.Detail, "taskType: " + taskType);
                 logger.LogMessage(LoggerMod.Level.Detail, "taskJson: " + projectJson);
 
-                bool fasterRefOnly = Utils.IsFRCOnly();
+                bool frcOnly = Utils.IsFRCOnly();
 
                 if (taskType == "FRC")
                 {
@@ -301,7 +301,7 @@ namespace DoTaskFromID
                 {
                     // When only FRC is allowed, a TimeReduction task is failed and counted as an
                     // attempt instead of being run.
-                    if (fasterRefOnly)
+                    if (frcOnly)
                     {
                         logger.LogMessage(LoggerMod.Level.Error, "Unexpected task type (not licensed): " + taskType);
                         SetEndTimeToCurrentTime(taskBaseUrl, taskID, logger);

@@ -30,14 +30,13 @@ namespace mediaLib
         public List<uint> GetFirstFrameOfScenes(string ffmpegPath, string inputFile, string tmpFilename, int nbOfSourceFrames, double startProgressPct, double endProgressPct)
         {
             // Prepare transcode arguments
-            string movie263TempFilenameInQuotes = '"' + tmpFilename + '"';
-            string args = "";
+            string tmpFilenameInQuotes = '"' + tmpFilename + '"';
 
             // bframes=0 and min-keyint=1 let a keyframe land on any frame, and keyint=1200 keeps
             // periodic keyframes rare, so nearly every keyframe marks a scene cut. The first frame
             // is always a keyframe as well.
-            args = "-i \"" + inputFile + "\" -c:v libx264 -preset veryfast -profile:v baseline -x264-params " +
-                "keyint=1200:min-keyint=1:bframes=0:crf=27:scenecut=60 -y " + movie263TempFilenameInQuotes;
+            string args = "-i \"" + inputFile + "\" -c:v libx264 -preset veryfast -profile:v baseline -x264-params " +
+                "keyint=1200:min-keyint=1:bframes=0:crf=27:scenecut=60 -y " + tmpFilenameInQuotes;
 
 
             FFMpegRunner transcoder = new FFMpegRunner(ffmpegPath, nbOfSourceFrames, _reporter, startProgressPct, endProgressPct, _logger);

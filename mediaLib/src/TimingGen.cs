@@ -32,13 +32,13 @@ namespace mediaLib
             List<float> retTimings = new List<float>();
             // Source frame n starts at n*den/num seconds. At 24000/1001, frame 1 starts at about
             // 0.0417 s.
-            double frameTimeStart = ((double)lastSrcFrameUsed * (double)srcFrameRateDen) / (double)srcFrameRateNum;
-            double frameTimeEnd = ((double)(lastSrcFrameUsed + 1) * (double)srcFrameRateDen) / (double)srcFrameRateNum;
+            double frameTimeStart = (double)lastSrcFrameUsed * srcFrameRateDen / srcFrameRateNum;
+            double frameTimeEnd = (double)(lastSrcFrameUsed + 1) * srcFrameRateDen / srcFrameRateNum;
             while (true)
             {
                 // lastGenDstTiming counts in units of 1/dstNum seconds and advances by dstDen per
                 // output frame, so destination time stays exact in integers.
-                double genDstTimingSecs = (double)(lastGenDstTiming) / (double)(dstFrameRateNum);
+                double genDstTimingSecs = (double)lastGenDstTiming / dstFrameRateNum;
                 // A destination time exactly equal to frameTimeEnd is emitted here as 1.0, and
                 // again as 0 (0.00001) for the next pair.
                 if (genDstTimingSecs > frameTimeEnd) break;

@@ -50,23 +50,23 @@ namespace qHotFolderRun
         static List<SingleFolderContents> GetFoldersAndContents(LoggerMod logger)
         {
             List<SingleFolderContents> listAllFoldersAndContents = new List<SingleFolderContents>();
-            string sAPIUrl = APIUrls.GetHotfolderURL();
+            string apiUrl = APIUrls.GetHotfolderURL();
 
-            var hotFolderNamesList = HelperHttpClient.GetStringListFromApi(sAPIUrl, logger);
+            var hotFolderNamesList = HelperHttpClient.GetStringListFromApi(apiUrl, logger);
             foreach (var hotFolderName in hotFolderNamesList)
             {
                 // A folder whose settings cannot be fetched or parsed is logged and skipped for
                 // this round. The other folders are still listed.
                 try
                 {
-                    string jsonStr = HelperHttpClient.GetJsonDataFromApi(sAPIUrl + "/" + hotFolderName, logger);
+                    string jsonStr = HelperHttpClient.GetJsonDataFromApi(apiUrl + "/" + hotFolderName, logger);
 
-                    JObject hotFolderJsonStr = JObject.Parse(jsonStr);
+                    JObject hotFolderObject = JObject.Parse(jsonStr);
 
                     var folderAndContents = new SingleFolderContents();
                     // If the key is absent, the cast yields null. Directory.Exists(null) returns
                     // false, so that folder then lists no files.
-                    string inboxFolder = (string)hotFolderJsonStr["sourceInboxFolder"]!;
+                    string inboxFolder = (string)hotFolderObject["sourceInboxFolder"]!;
 
                     folderAndContents.inboxFolder = inboxFolder;
                     folderAndContents.hotFolderJson = jsonStr;
@@ -118,9 +118,9 @@ namespace qHotFolderRun
 
             var prevCount = listPrevFoldersContents.Count();
 
-            for (int tt = 0; tt < prevCount; tt++)
+            for (int i = 0; i < prevCount; i++)
             {
-                var prevFolderAndContents = listPrevFoldersContents[tt];
+                var prevFolderAndContents = listPrevFoldersContents[i];
                 // Previous listings are matched to current ones by inbox path, not by list
                 // position. This matters because a folder that failed to load in one round shifts
                 // the positions.
@@ -133,9 +133,9 @@ namespace qHotFolderRun
 
                     var commonCount = commonFileAndInfo.Count();
                     var commonList = commonFileAndInfo.ToList();
-                    for (int jj = 0; jj < commonCount; jj++)
+                    for (int j = 0; j < commonCount; j++)
                     {
-                        result.Add(commonList[jj].Filename);
+                        result.Add(commonList[j].Filename);
                     }
                 }
             }
@@ -183,65 +183,63 @@ namespace qHotFolderRun
 
         static void ProcessNewlyStableFiles(List<string> listStableFiles,  string hotFolderJson, LoggerMod logger)
         {
-            JObject hotFolderJsonStr = JObject.Parse(hotFolderJson);
+            JObject hotFolderObject = JObject.Parse(hotFolderJson);
 
-            string processingFolder = (string)hotFolderJsonStr["sourceProcessingFolder"]!;
-            string completionFolder = (string)hotFolderJsonStr["sourceCompletionFolder"]!;
-            string errorFolder = (string)hotFolderJsonStr["sourceErrorFolder"]!;
-            string outputFolder = (string)hotFolderJsonStr["outputFolder"]!;
-            string sTaskType = (string)hotFolderJsonStr["taskType"]!;
+            string processingFolder = (string)hotFolderObject["sourceProcessingFolder"]!;
+            string completionFolder = (string)hotFolderObject["sourceCompletionFolder"]!;
+            string errorFolder = (string)hotFolderObject["sourceErrorFolder"]!;
+            string outputFolder = (string)hotFolderObject["outputFolder"]!;
+            string taskType = (string)hotFolderObject["taskType"]!;
 
             // Only the inbox, processing, output, info and creation keys are dropped. The
             // completion and error folders, the task type and all other settings are passed
             // through to the task.
-            hotFolderJsonStr.Remove("sourceInboxFolder");
-            hotFolderJsonStr.Remove("sourceProcessingFolder");
-            hotFolderJsonStr.Remove("outputFolder");
-            hotFolderJsonStr.Remove("info");
-            hotFolderJsonStr.Remove("dtCreation");
+            hotFolderObject.Remove("sourceInboxFolder");
+            hotFolderObject.Remove("sourceProcessingFolder");
+            hotFolderObject.Remove("outputFolder");
+            hotFolderObject.Remove("info");
+            hotFolderObject.Remove("dtCreation");
 
-            for (int jj = 0; jj < listStableFiles.Count; jj++)
+            for (int i = 0; i < listStableFiles.Count; i++)
             {
                 try
                 {
-                    logger.LogMessage(LoggerMod.Level.Info, "About to queue task for source " + listStableFiles[jj]);
-                   
-                    string filenameTS = Path.GetFileName(listStableFiles[jj]);
-                 
+                    logger.LogMessage(LoggerMod.Level.Info, "About to queue task for source " + listStableFiles[i]);
+
                     // The processing folder is created if needed before each move. CreateDirectory
                     // does nothing when the folder already exists.
                     Directory.CreateDirectory(processingFolder);
                     // The task names the path returned by the mover, not the original inbox path.
-                    string newFilename = FileMover.MoveOrCopyFile(listStableFiles[jj], processingFolder, true);
+                    string newFilename = FileMover.MoveOrCopyFile(listStableFiles[i], processingFolder, true);
 
                     // Each file gets a fresh copy of the trimmed settings, so the keys added below
                     // do not pile up from one file to the next.
-                    JObject jsonTaskStr = new JObject(hotFolderJsonStr);
+                    JObject taskObject = new JObject(hotFolderObject);
 
-                    string outputFilename = Path.GetFileNameWithoutExtension(listStableFiles[jj]);
+                    string outputFilename = Path.GetFileNameWithoutExtension(listStableFiles[i]);
                     // The output name keeps the source's base name and forces `.mov`. For example,
                     // `/in/clip.mxf` with output folder `/out` gives `/out/clip.mov`.
                     string completeOutputFilename = Path.Combine(outputFolder, outputFilename + ".mov");
                     // JObject.Add throws if the settings already contain this key. The catch below
                     // then reports only this file and moves on to the next.
-                    jsonTaskStr.Add("sourceFilename", newFilename);
-                    jsonTaskStr.Add("outputFilename", completeOutputFilename);
+                    taskObject.Add("sourceFilename", newFilename);
+                    taskObject.Add("outputFilename", completeOutputFilename);
 
 
-                    string sNewTask = jsonTaskStr.ToString();
-                    Console.WriteLine(sNewTask);
-                    if (!PostNewTask(APIUrls.GetTasksURL(), sNewTask, logger))
+                    string newTaskJson = taskObject.ToString();
+                    Console.WriteLine(newTaskJson);
+                    if (!PostNewTask(APIUrls.GetTasksURL(), newTaskJson, logger))
                     {
                         // No task was made: the file goes back to the inbox, so a later round
                         // queues it again.
-                        File.Move(newFilename, listStableFiles[jj]);
+                        File.Move(newFilename, listStableFiles[i]);
                     }
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine("Failed to create task for file " + listStableFiles[jj]);
+                    Console.WriteLine("Failed to create task for file " + listStableFiles[i]);
                     Console.WriteLine(ex.Message);
-                    logger.LogMessage(LoggerMod.Level.Error, "Failed to create task for file " + listStableFiles[jj]);
+                    logger.LogMessage(LoggerMod.Level.Error, "Failed to create task for file " + listStableFiles[i]);
                     logger.LogMessage(LoggerMod.Level.Error, ex.Message);
                 }
             }

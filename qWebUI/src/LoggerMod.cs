@@ -96,10 +96,10 @@ namespace qWebUI
 
             if (OperatingSystem.IsLinux()) // if linux, redirect also to console, for debug puprpos
             {
-                ConsoleAppender consoles = new ConsoleAppender();
-                consoles.Layout = patternLayout;
-                consoles.ActivateOptions();
-                hierarchy.Root.AddAppender(consoles);
+                ConsoleAppender consoleAppender = new ConsoleAppender();
+                consoleAppender.Layout = patternLayout;
+                consoleAppender.ActivateOptions();
+                hierarchy.Root.AddAppender(consoleAppender);
             }
 
             hierarchy.Configured = true;

@@ -35,9 +35,9 @@ namespace qWebUI
         string filenameFolder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
         // A fresh GUID per call gives each request its own result file, so concurrent requests
         // never read each other's answers.
-        string guid1 = Guid.NewGuid().ToString();
+        string guid = Guid.NewGuid().ToString();
         filenameFolder = Path.Combine(filenameFolder, "DorrarelFlow");
-        filenameFolder = Path.Combine(filenameFolder, guid1 + ".txt");
+        filenameFolder = Path.Combine(filenameFolder, guid + ".txt");
 
         string processOutput = "";
         int processExitCode = 0;
@@ -114,11 +114,11 @@ namespace qWebUI
     public static bool GetOpenFiles(ref List<string> listFiles, LoggerMod logger)
     {
             // Generate a unique filename for the files info guid file
-            string guid1 = Guid.NewGuid().ToString();
+            string guid = Guid.NewGuid().ToString();
             // Get path to the common application data folder
             string filenameFiles = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
             filenameFiles = Path.Combine(filenameFiles, "DorrarelFlow");
-            filenameFiles = Path.Combine(filenameFiles, guid1 + ".txt");
+            filenameFiles = Path.Combine(filenameFiles, guid + ".txt");
 
             string processOutput = "";
         int processExitCode = 0;

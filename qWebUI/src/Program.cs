@@ -50,7 +50,7 @@ app.UseEndpoints(endpoints =>
     endpoints.MapControllers();
 });
 
-ConfigurationManager cm = (ConfigurationManager)(builder.Configuration);
+ConfigurationManager cm = builder.Configuration;
 string environmentName = "Production";
 var env = builder.Environment;
 if (env != null)

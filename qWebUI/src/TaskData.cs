@@ -38,8 +38,8 @@ namespace qWebUI
         public string GetProgressAsText()
         {
             // Return the text string for our pbar control
-            string ProgressText = progressPct < 10 ? progressPct.ToString("00.0") : progressPct.ToString("0.0");
-            return ProgressText + "%";
+            string progressText = progressPct < 10 ? progressPct.ToString("00.0") : progressPct.ToString("0.0");
+            return progressText + "%";
         }
 
         /// <summary>
@@ -98,8 +98,7 @@ namespace qWebUI
 
         public string GetNiceStatus()
         {
-            string niceStatus = GetNiceStatusInternal();
-            return niceStatus;
+            return GetNiceStatusInternal();
         }
 
         public string GetStatusColor()
@@ -158,9 +157,9 @@ namespace qWebUI
             {
                 return "...";
             }
-            DateTime Now = DateTime.Now;
+            DateTime now = DateTime.Now;
             // Calculate the time span between the current progress and the current time
-            TimeSpan timeSpan = Now - (DateTime)dtStart;
+            TimeSpan timeSpan = now - (DateTime)dtStart;
 
             // Calculate the extrapolated duration
             TimeSpan extrapolatedDuration = TimeSpan.FromMilliseconds(timeSpan.TotalMilliseconds / progressPct * 100);
@@ -227,13 +226,13 @@ namespace qWebUI
         {
             // attempts counts finished tries, so the current try is attempts + 1, capped at
             // maxAttempts. With 3 of 3 used, this shows "3/3", not "4/3".
-            int displayTask = attempts + 1;
-            if (displayTask > maxAttempts)
+            int displayAttempt = attempts + 1;
+            if (displayAttempt > maxAttempts)
             {
-                displayTask = maxAttempts;
+                displayAttempt = maxAttempts;
             }
             string s = "Current attempt: ";
-            s += displayTask.ToString();
+            s += displayAttempt.ToString();
             s += "/";
             s += maxAttempts.ToString();
             return s;

@@ -63,15 +63,14 @@ namespace qWebUI
                 using var httpClient = new HttpClient();
                 string jsonString = await httpClient.GetStringAsync(apiUrlTasks);
                 // task-id array as is
-                List<TaskData> taskDataArray;
-                taskDataArray = TaskListUtils.ConvertJsonToTaskData(jsonString);
+                List<TaskData> taskDataListFromIds = TaskListUtils.ConvertJsonToTaskData(jsonString);
 
 
                 // Request the task details for each of the task-ids.
-                foreach (TaskData entry in taskDataArray)
+                foreach (TaskData entry in taskDataListFromIds)
                 {
-                    string apiUrl_task = apiUrlTasks + "/" + entry.Id;
-                    string jsonStringTask = await httpClient.GetStringAsync(apiUrl_task);
+                    string apiUrlTask = apiUrlTasks + "/" + entry.Id;
+                    string jsonStringTask = await httpClient.GetStringAsync(apiUrlTask);
 
                     TaskData taskValue = JsonConvert.DeserializeObject<TaskData>(jsonStringTask);
                     // Copy the task-id
@@ -96,8 +95,7 @@ namespace qWebUI
             JObject jsonObject = JObject.Parse(json);
             // "Id" matches the C# property name as serialized; the URI carries it instead.
             jsonObject.Remove("Id");
-            string jsonString = jsonObject.ToString(Newtonsoft.Json.Formatting.None);
-            return jsonString;
+            return jsonObject.ToString(Newtonsoft.Json.Formatting.None);
         }
 
         /// <summary>
@@ -107,45 +105,45 @@ namespace qWebUI
         public static void UpdateTaskList(ObservableCollection<TaskData> taskList, ObservableCollection<TaskData> updatedTaskList)
         {
             // Update existing entries
-            foreach (TaskData updatedFolderData in updatedTaskList)
+            foreach (TaskData updatedTaskData in updatedTaskList)
             {
-                TaskData existingFolderData = taskList.FirstOrDefault(f => f.Id == updatedFolderData.Id);
-                if (existingFolderData != null)
+                TaskData existingTaskData = taskList.FirstOrDefault(f => f.Id == updatedTaskData.Id);
+                if (existingTaskData != null)
                 {
                     // Update the existing entry with the new data
-                    existingFolderData.status = updatedFolderData.status;
-                    existingFolderData.error = updatedFolderData.error;
-                    existingFolderData.progressPct = updatedFolderData.progressPct;
-                    existingFolderData.info = updatedFolderData.info;
-                    existingFolderData.attempts = updatedFolderData.attempts;
-                    existingFolderData.dtCreation = updatedFolderData.dtCreation;
-                    existingFolderData.dtEnd = updatedFolderData.dtEnd;
-                    existingFolderData.dtLastProgressSet = updatedFolderData.dtLastProgressSet;
-                    existingFolderData.dtStart = updatedFolderData.dtStart;
-                    existingFolderData.maxAttempts = updatedFolderData.maxAttempts;
-                    existingFolderData.outputFilename = updatedFolderData.outputFilename;
-                    existingFolderData.outputFrameRate = updatedFolderData.outputFrameRate;
-                    existingFolderData.processID = updatedFolderData.processID;
-                    existingFolderData.sourceErrorFolder = updatedFolderData.sourceErrorFolder;
-                    existingFolderData.sourceCompletionFolder = updatedFolderData.sourceCompletionFolder;
-                    existingFolderData.timeReductionSec = updatedFolderData.timeReductionSec;
-                    existingFolderData.sourceFilename = updatedFolderData.sourceFilename;
-                    existingFolderData.taskType = updatedFolderData.taskType;
+                    existingTaskData.status = updatedTaskData.status;
+                    existingTaskData.error = updatedTaskData.error;
+                    existingTaskData.progressPct = updatedTaskData.progressPct;
+                    existingTaskData.info = updatedTaskData.info;
+                    existingTaskData.attempts = updatedTaskData.attempts;
+                    existingTaskData.dtCreation = updatedTaskData.dtCreation;
+                    existingTaskData.dtEnd = updatedTaskData.dtEnd;
+                    existingTaskData.dtLastProgressSet = updatedTaskData.dtLastProgressSet;
+                    existingTaskData.dtStart = updatedTaskData.dtStart;
+                    existingTaskData.maxAttempts = updatedTaskData.maxAttempts;
+                    existingTaskData.outputFilename = updatedTaskData.outputFilename;
+                    existingTaskData.outputFrameRate = updatedTaskData.outputFrameRate;
+                    existingTaskData.processID = updatedTaskData.processID;
+                    existingTaskData.sourceErrorFolder = updatedTaskData.sourceErrorFolder;
+                    existingTaskData.sourceCompletionFolder = updatedTaskData.sourceCompletionFolder;
+                    existingTaskData.timeReductionSec = updatedTaskData.timeReductionSec;
+                    existingTaskData.sourceFilename = updatedTaskData.sourceFilename;
+                    existingTaskData.taskType = updatedTaskData.taskType;
                 }
             }
 
             // Remove entries that no longer exist
-            var foldersToRemove = taskList.Where(f => updatedTaskList.All(updatedFolder => updatedFolder.Id != f.Id)).ToList();
-            foreach (var folderToRemove in foldersToRemove)
+            var tasksToRemove = taskList.Where(f => updatedTaskList.All(updatedTask => updatedTask.Id != f.Id)).ToList();
+            foreach (var taskToRemove in tasksToRemove)
             {
-                taskList.Remove(folderToRemove);
+                taskList.Remove(taskToRemove);
             }
 
             // Add new entries
-            var foldersToAdd = updatedTaskList.Where(updatedFolder => taskList.All(f => f.Id != updatedFolder.Id));
-            foreach (var folderToAdd in foldersToAdd)
+            var tasksToAdd = updatedTaskList.Where(updatedTask => taskList.All(f => f.Id != updatedTask.Id));
+            foreach (var taskToAdd in tasksToAdd)
             {
-                taskList.Add(folderToAdd);
+                taskList.Add(taskToAdd);
             }
         }
     }

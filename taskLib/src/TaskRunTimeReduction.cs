@@ -109,7 +109,7 @@ namespace taskLib
             double tempo,
             LoggerMod logger,
             double startProgPct,
-            double endProgPtc
+            double endProgPct
             )
         {
             int outputFrameCounter = 0;
@@ -139,8 +139,8 @@ namespace taskLib
                     double srcProgressPct = 100.0 * srcFrameCounter / nbSourceFrames;
                     
                     double exportingStartPct = startProgPct;
-                    double exportingEndtPct = endProgPtc;
-                    double subPct = exportingStartPct + ((exportingEndtPct - exportingStartPct) * srcProgressPct / 100);
+                    double exportingEndPct = endProgPct;
+                    double subPct = exportingStartPct + ((exportingEndPct - exportingStartPct) * srcProgressPct / 100);
                     _reporters.progReporter.SetProgressPct(subPct);
 
                     reportProgPctCounter = 0;
@@ -432,18 +432,18 @@ namespace taskLib
 
             SourceFileInfo srcFileInfo = new SourceFileInfo();
 
-            double progProgressPctStart0 = 5;
+            double progPctExtractingStart5 = 5;
             double progPctSceneDetectionStart10 = 10;
             double progPctExportingStart15 = 15;
-            double progProgressPctStart20 = 20;
-            double progProgressPctStart80 = 80;
+            double progPctGeneratingStart20 = 20;
+            double progPctEncodingStart80 = 80;
 
             MediaFileInfo mInfo = new MediaFileInfo(logger);
             if (_extraLogging)
                 mInfo.SetExtraLogging();
             mInfo.GetVideoInfo(ffprobePath, srcFile, ref srcFileInfo);
 
-            _reporters.progReporter.SetProgressPct(progProgressPctStart0);
+            _reporters.progReporter.SetProgressPct(progPctExtractingStart5);
 
             double srcDurationSeconds = srcFileInfo.durationSec;
 
@@ -482,7 +482,7 @@ namespace taskLib
             {
                 List<string> sourceAudioTrackTempNameArr = ExtractAllVideoFramesAndAudioTracks(
                     srcFileInfo, tmpFolder,
-                    tempo, logger, progProgressPctStart0, progPctSceneDetectionStart10);
+                    tempo, logger, progPctExtractingStart5, progPctSceneDetectionStart10);
 
 				_reporters.progReporter.SetProgressPct(progPctSceneDetectionStart10);
 
@@ -522,7 +522,7 @@ namespace taskLib
                     listSceneChangeFirstFrames, motionVectorInfo, srcFileInfo.frameRate,
                     tempo,
                     logger,
-                    progProgressPctStart20, progProgressPctStart80
+                    progPctGeneratingStart20, progPctEncodingStart80
                     );
 
                 stopWatch.Stop();
@@ -541,7 +541,7 @@ namespace taskLib
                 // Passes the source length in frames, not the reduced length.
                 int clipDurationInFrames = (int)(srcFileInfo.durationSec * srcFileInfo.frameRate);
                 encodeVid.EncodeToMov(ffmpegPath, tmpFolder, audioTrackTempNameArr, (int)fpsNumerator, (int)fpsDenominator, 
-                    outputFile, clipDurationInFrames, progProgressPctStart80, 90,
+                    outputFile, clipDurationInFrames, progPctEncodingStart80, 90,
                     timeReductionOptions.videoCodec, timeReductionOptions.audioCodec);
                 Console.WriteLine("");
                 Console.WriteLine("Wrote: " + outputFile);

@@ -10,28 +10,28 @@ namespace dbmng
         {
             System.Console.WriteLine("Hello, World!");
             // Logging is set up first so that startup failures below can be recorded.
-            LoggerMod wLog = new LoggerMod(args);
-            wLog.InitLog("tasksREST.log");
+            LoggerMod logger = new LoggerMod(args);
+            logger.InitLog("tasksREST.log");
 
-            wLog.LogMessage(LoggerMod.Level.Detail, "=======   Start of app   ========");
+            logger.LogMessage(LoggerMod.Level.Detail, "=======   Start of app   ========");
 
-            TaskJsonValidator wValidator = new TaskJsonValidator();
+            TaskJsonValidator validator = new TaskJsonValidator();
 
-            string wDbPath = System.IO.Path.Combine(APIUrls.GetDbPath(), "db-tasks.sqlite");
+            string dbPath = System.IO.Path.Combine(APIUrls.GetDbPath(), "db-tasks.sqlite");
 
-            string wListen = APIUrls.GetTasksURLNoResource();
+            string url = APIUrls.GetTasksURLNoResource();
 
-            System.Console.WriteLine("listen to: " + wListen);
-            wLog.LogMessage(LoggerMod.Level.Info, "Starting app, listening to " + wListen + ", db: " + wDbPath);
+            System.Console.WriteLine("listen to: " + url);
+            logger.LogMessage(LoggerMod.Level.Info, "Starting app, listening to " + url + ", db: " + dbPath);
 
             // Tasks can be filtered by their "status" field, whose default is "queue".
-            List<string> wListOfIDFilters = new List<string>();
-            wListOfIDFilters.Add("status");
+            List<string> listOfIDFilters = new List<string>();
+            listOfIDFilters.Add("status");
              
-            dbREST wREST = new dbREST(wDbPath, wListen, APIUrls.GetTasksURLResource(), wLog, wValidator);
+            dbREST rest = new dbREST(dbPath, url, APIUrls.GetTasksURLResource(), logger, validator);
 
-            wREST.SetListOfIDFilters(wListOfIDFilters);
-            wREST.Start();
+            rest.SetListOfIDFilters(listOfIDFilters);
+            rest.Start();
         }
     }
 }

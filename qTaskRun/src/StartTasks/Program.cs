@@ -89,13 +89,13 @@ namespace StartTasks
         static private void StartUpToNTasks(int nTasks, ITaskManagement taskManagement, LoggerMod logger)
         {
             List<string> availTasks = taskManagement.GetQueuedTasksIDs(logger);
-            int nb_to_start = availTasks.Count;
-            if(nb_to_start > nTasks)
+            int nbToStart = availTasks.Count;
+            if(nbToStart > nTasks)
             {
-                nb_to_start = nTasks;
+                nbToStart = nTasks;
             }
 
-            for(int i = 0; i < nb_to_start; i++)
+            for(int i = 0; i < nbToStart; i++)
             {
                 StartTask(taskManagement.GetAppToStart(), availTasks[i], taskManagement, logger);
             }
@@ -103,10 +103,10 @@ namespace StartTasks
 
         static private void HandleCancellingJobs(ITaskManagement taskManagement, LoggerMod logger)
         {
-            List<string> ll = taskManagement.GetCancellingTasksIDs(logger);
-            for(int i = 0; i < ll.Count; i++)
+            List<string> taskIDs = taskManagement.GetCancellingTasksIDs(logger);
+            for(int i = 0; i < taskIDs.Count; i++)
             {
-                string taskID = ll[i];
+                string taskID = taskIDs[i];
                 logger.LogMessage(LoggerMod.Level.Info, "will try to cancel task ID "+taskID);
                 int processID = taskManagement.GetProcessID(taskID, logger);
                 logger.LogMessage(LoggerMod.Level.Info, "processID "+processID.ToString() + " for task ID "+taskID);
@@ -135,10 +135,10 @@ namespace StartTasks
 
         static private void HandleDeletingJobs(ITaskManagement taskManagement, LoggerMod logger)
         {
-            List<string> ll = taskManagement.GetDeletingTasksIDs(logger);
-            for(int i = 0; i < ll.Count; i++)
+            List<string> taskIDs = taskManagement.GetDeletingTasksIDs(logger);
+            for(int i = 0; i < taskIDs.Count; i++)
             {
-                string taskID = ll[i];
+                string taskID = taskIDs[i];
                 logger.LogMessage(LoggerMod.Level.Info, "will try to delete task ID "+taskID);
                 int processID = taskManagement.GetProcessID(taskID, logger);
                 logger.LogMessage(LoggerMod.Level.Info, "processID "+processID.ToString() + " for task ID "+taskID);
@@ -166,15 +166,15 @@ namespace StartTasks
 
         static private void HandleStalledJobs(ITaskManagement taskManagement, LoggerMod logger)
         {
-            int nbmin = dbMngLib.HelperSettingREST.GetTaskTimeoutMinutes(dbMngLib.APIUrls.GetSettingsURL(), logger);
+            int timeoutMinutes = dbMngLib.HelperSettingREST.GetTaskTimeoutMinutes(dbMngLib.APIUrls.GetSettingsURL(), logger);
             DateTime now = DateTime.Now;
-            List<string> ll = taskManagement.GetRunningTasksIDs(logger);
-            for(int i = 0; i < ll.Count; i++)
+            List<string> taskIDs = taskManagement.GetRunningTasksIDs(logger);
+            for(int i = 0; i < taskIDs.Count; i++)
             {
-                string taskID = ll[i];
+                string taskID = taskIDs[i];
                 DateTime dt = taskManagement.GetLastProgressUpdateTime(taskID, logger);
                 TimeSpan ts = (now - dt);
-                if (ts.TotalMinutes > nbmin)
+                if (ts.TotalMinutes > timeoutMinutes)
                 {
                     // now kill the stalled task
                     logger.LogMessage(LoggerMod.Level.Info, "timeout detected for task " + taskID);
@@ -204,17 +204,17 @@ namespace StartTasks
 
         static private void PerformPostTasks(ITaskManagement taskManagement, LoggerMod logger)
         {
-            List<string> l = taskManagement.GetTaskErrorTasksIDs(logger);
-            for(int i = 0; i < l.Count(); i++)
+            List<string> errorTaskIDs = taskManagement.GetTaskErrorTasksIDs(logger);
+            for(int i = 0; i < errorTaskIDs.Count(); i++)
             {
-                string taskID = l[i];
+                string taskID = errorTaskIDs[i];
                 taskManagement.SetTaskStatus(taskID, "all-error", logger);
                 taskManagement.RunOnErrorPostTask(taskID,logger);
             }
-            List<string> l2 = taskManagement.GetTaskDoneTasksIDs(logger);
-            for(int i = 0; i < l2.Count(); i++)
+            List<string> doneTaskIDs = taskManagement.GetTaskDoneTasksIDs(logger);
+            for(int i = 0; i < doneTaskIDs.Count(); i++)
             {
-                string taskID = l2[i];
+                string taskID = doneTaskIDs[i];
                 taskManagement.SetTaskStatus(taskID, "all-done", logger);
                 taskManagement.RunOnDonePostTask(taskID,logger);
             }
@@ -259,16 +259,16 @@ namespace StartTasks
             {
                 try
                 {
-                    int Nb_Slots = taskManagement.GetNbOfTaskSlots(logger);
-                    int nbFindings = CountRunningTaskRunnerInstances(taskManagement.GetAppToStartBasename());
+                    int nbSlots = taskManagement.GetNbOfTaskSlots(logger);
+                    int nbRunningTaskRunners = CountRunningTaskRunnerInstances(taskManagement.GetAppToStartBasename());
                     HandleCancellingJobs(taskManagement,logger);
                     HandleDeletingJobs(taskManagement,logger);
                     HandleStalledJobs(taskManagement,logger);
                     PerformPostTasks(taskManagement, logger);
-                    if (nbFindings < Nb_Slots)
+                    if (nbRunningTaskRunners < nbSlots)
                     {
-                        int nb_Slots_to_start = Nb_Slots - nbFindings;
-                        StartUpToNTasks(nb_Slots_to_start, taskManagement, logger);
+                        int nbSlotsToStart = nbSlots - nbRunningTaskRunners;
+                        StartUpToNTasks(nbSlotsToStart, taskManagement, logger);
                     }
 
 

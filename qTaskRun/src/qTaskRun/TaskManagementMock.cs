@@ -8,28 +8,28 @@ namespace qTaskRun
     // For testing
     public class TaskManagementMock : ITaskManagement
     {
-        private int __tid = 0; // internal id incremented on each GetQueuedTasksIDs
+        private int _queuedCallCount = 0; // internal id incremented on each GetQueuedTasksIDs
 
         public List<string> GetQueuedTasksIDs(LoggerMod logger) {
             List<string> ids = new List<string>();
-            if(__tid == 0)
+            if(_queuedCallCount == 0)
             {
                 ids.Add("111-22");
                 ids.Add("22-333");
             }
-            if(__tid == 1)
+            if(_queuedCallCount == 1)
             {
                 ids.Add("justfail");
             }
-            if(__tid == 2)
+            if(_queuedCallCount == 2)
             {
                 ids.Add("133-22");
                 ids.Add("232-353");
             }
-            __tid++;
-            if(__tid > 100)
+            _queuedCallCount++;
+            if(_queuedCallCount > 100)
             {
-                __tid = 0;
+                _queuedCallCount = 0;
             }
             return ids;
         }

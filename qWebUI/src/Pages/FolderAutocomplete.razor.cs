@@ -84,11 +84,11 @@ public partial class FolderAutocomplete : ComponentBase
 
     private void OnBrowseForFolder()
     {
-        String out_folder = "";
-        bool folder_found = OpenFileOrFolder.GetOpenFolder(ref out_folder, Logger);
-        if (folder_found)
+        String outFolder = "";
+        bool folderFound = OpenFileOrFolder.GetOpenFolder(ref outFolder, Logger);
+        if (folderFound)
         {
-            Value = out_folder;
+            Value = outFolder;
         }
 
     }

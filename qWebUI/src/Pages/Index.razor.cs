@@ -58,7 +58,7 @@ namespace qWebUI.Pages
             }
         }
 
-        private async Task DoSomething()
+        private async Task ShowSampleFileInExplorer()
         {
             var path = @"C:\temp\ffmvp.txt";
             var argument = "/select, \"" + path + "\"";

@@ -146,16 +146,16 @@ namespace qWebUI.Pages
 
                 // Get Settings
                 using HttpClient httpClient = new HttpClient();
-                string content1 = httpClient.GetStringAsync(apiUrlSettings).Result;
+                string settingIDsJson = httpClient.GetStringAsync(apiUrlSettings).Result;
                 // The service's root address returns a list of setting identifiers, and each one
                 // is fetched separately.
-                var settingList = JsonConvert.DeserializeObject<List<string>>(content1);
+                var settingList = JsonConvert.DeserializeObject<List<string>>(settingIDsJson);
 
                 foreach (var setting in settingList)
                 {
                     string settingUrl = apiUrlSettings + "/" + setting;
-                    string content2 = httpClient.GetStringAsync(settingUrl).Result;
-                    var settings = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(content2);
+                    string settingJson = httpClient.GetStringAsync(settingUrl).Result;
+                    var settings = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(settingJson);
 
                     if (
                         settings != null && settings.ContainsKey("taskSlots")
@@ -178,13 +178,13 @@ namespace qWebUI.Pages
                     }
                 }
 
-                var response2 = httpClient.PostAsync(apiUrlSettings, content).Result;
+                var postResponse = httpClient.PostAsync(apiUrlSettings, content).Result;
 
-                if (response2.IsSuccessStatusCode) { Logger.LogMessage(LoggerMod.Level.Info, "Settings Added (encodingSlots) " + apiUrlSettings); }
+                if (postResponse.IsSuccessStatusCode) { Logger.LogMessage(LoggerMod.Level.Info, "Settings Added (encodingSlots) " + apiUrlSettings); }
                 else
                 {
                     Logger.LogMessage(LoggerMod.Level.Error, "Failed to add encoding slots " + apiUrlSettings);
-                    Logger.LogMessage(LoggerMod.Level.Error, response2.StatusCode.ToString());
+                    Logger.LogMessage(LoggerMod.Level.Error, postResponse.StatusCode.ToString());
                 }
             }
             catch (Exception e)
@@ -211,14 +211,14 @@ namespace qWebUI.Pages
                 using HttpClient httpClient = new HttpClient();
                 // Reading back the stored value through the EncodingSlots setter also writes it
                 // back to the service.
-                string content1 = await httpClient.GetStringAsync(apiUrlSettings);
-                var settingList = JsonConvert.DeserializeObject<List<string>>(content1);
+                string settingIDsJson = await httpClient.GetStringAsync(apiUrlSettings);
+                var settingList = JsonConvert.DeserializeObject<List<string>>(settingIDsJson);
 
                 foreach (var setting in settingList)
                 {
                     string settingUrl = apiUrlSettings + "/" + setting;
-                    string content2 = await httpClient.GetStringAsync(settingUrl);
-                    var settings = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(content2);
+                    string settingJson = await httpClient.GetStringAsync(settingUrl);
+                    var settings = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(settingJson);
 
                     if (settings != null)
                     {
@@ -271,8 +271,7 @@ namespace qWebUI.Pages
                     string filePath = Path.Combine(applicationDirectory, "version.txt");
 
                     // Read the content of the file as a string
-                    string versionContent2 = File.ReadAllText(filePath);
-                    return versionContent2;
+                    return File.ReadAllText(filePath);
                 }
                 catch (Exception ex)
                 {
