@@ -11,7 +11,7 @@ namespace FileToTextFile
     /// </summary>
     class ForegroundWindow : IWin32Window
     {
-        static ForegroundWindow obj;
+        static ForegroundWindow instance;
         [System.Runtime.InteropServices.DllImport("user32.dll")]
         public static extern IntPtr GetForegroundWindow();
 
@@ -19,11 +19,11 @@ namespace FileToTextFile
         {
             get
             {
-                if (obj == null)
+                if (instance == null)
                 {
-                    obj = new ForegroundWindow();
+                    instance = new ForegroundWindow();
                 }
-                return obj;
+                return instance;
             }
         }
         public IntPtr Handle

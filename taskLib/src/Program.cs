@@ -21,14 +21,14 @@ namespace taskLib
         public void SetProgressPct(double pct)
         {
             DateTime now = DateTime.Now;
-            var difsec = (now - _lastProgressUpdate).TotalSeconds;
+            var diffSecs = (now - _lastProgressUpdate).TotalSeconds;
 
             bool writePct = false;
             if (pct > 99.9)
             {
                 writePct = true;
             }
-            else if (difsec > 5)
+            else if (diffSecs > 5)
             {
                 writePct = true;
             }
@@ -40,8 +40,7 @@ namespace taskLib
             {
                 _lastProgressValueWrittenToDB = pct;
                 _lastProgressUpdate = now;
-                var str = ("[Progress]: " + pct.ToString("0.0") + "%");
-                Console.WriteLine(str);
+                Console.WriteLine("[Progress]: " + pct.ToString("0.0") + "%");
             }
         }
     }
@@ -131,12 +130,12 @@ namespace taskLib
                 taskOptions.videoCodec = videoCodec;
                 taskOptions.audioCodec = audioCodec;
                     logger.LogMessage(LoggerMod.Level.Info, "task setup/done");
-                TaskRunFRC t = new TaskRunFRC(reporters);
-                if (extraLogging) { t.SetExtraLogging(); }
-                if (printInfoOnFrames) { t.PrintInfoOnFrames(); }
-                t.SetDeleteTempFiles(deleteTempFiles);
-                t.SetAWSInfo(awsAccessKey, awsSecretKey, awsRegion);
-                return await t.RunTask(sourceFilename, outputFilename, outputFrameRate, taskOptions, flags, logger);
+                TaskRunFRC taskRunner = new TaskRunFRC(reporters);
+                if (extraLogging) { taskRunner.SetExtraLogging(); }
+                if (printInfoOnFrames) { taskRunner.PrintInfoOnFrames(); }
+                taskRunner.SetDeleteTempFiles(deleteTempFiles);
+                taskRunner.SetAWSInfo(awsAccessKey, awsSecretKey, awsRegion);
+                return await taskRunner.RunTask(sourceFilename, outputFilename, outputFrameRate, taskOptions, flags, logger);
             }
             else if (taskType == "TimeReduction")
             {
@@ -158,12 +157,12 @@ namespace taskLib
                 taskOptions.videoCodec = videoCodec;
                 taskOptions.audioCodec = audioCodec;
                 logger.LogMessage(LoggerMod.Level.Info, "task setup/done");
-                TaskRunTimeReduction t = new TaskRunTimeReduction(reporters);
-                if (extraLogging) { t.SetExtraLogging(); }
-                if (printInfoOnFrames) { t.PrintInfoOnFrames(); }
-                t.SetDeleteTempFiles(deleteTempFiles);
-                t.SetAWSInfo(awsAccessKey, awsSecretKey, awsRegion);
-                return await t.RunTask(sourceFilename, outputFilename, timeReductionSec, taskOptions, flags, logger);
+                TaskRunTimeReduction taskRunner = new TaskRunTimeReduction(reporters);
+                if (extraLogging) { taskRunner.SetExtraLogging(); }
+                if (printInfoOnFrames) { taskRunner.PrintInfoOnFrames(); }
+                taskRunner.SetDeleteTempFiles(deleteTempFiles);
+                taskRunner.SetAWSInfo(awsAccessKey, awsSecretKey, awsRegion);
+                return await taskRunner.RunTask(sourceFilename, outputFilename, timeReductionSec, taskOptions, flags, logger);
             }
             else if (taskType == "DummyTask")
             {

@@ -76,10 +76,7 @@ namespace taskLib
                     {
                         Console.WriteLine("Failed to generate pre-signed URL. Will try to download S3 file path."  );
                         //AWS4 cannot be signed with this endpoint , so try to download directly into this machine
-                        string bucketName= "";
-                        string objectKey = "";
-                        string filename= "";
-                        (bucketName, objectKey, filename) = S3UriParser.ParseS3Uri(source);
+                        var (bucketName, objectKey, filename) = S3UriParser.ParseS3Uri(source);
 
                         // Set before the download starts, so a partial file left by a failed
                         // download is still deleted on dispose. Only the latest path is kept, so

@@ -28,9 +28,8 @@ namespace taskLib
 			{
 				System.IO.File.Delete(filename);
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
-                var msg = e.Message;
 			}
 		}
     }

@@ -20,23 +20,23 @@ namespace dbmng
             {
                 // Read before parsing, so it applies to every call; only the TimeReduction branch
                 // uses it.
-                bool wInLicenseFRCOnly = Utils.IsFRCOnly();
+                bool frcOnlyLicense = Utils.IsFRCOnly();
 
-                JObject jo = JObject.Parse(jsonData);
+                JObject parsed = JObject.Parse(jsonData);
 
                 // These three keys are required for every task type; taskType-specific keys are
                 // checked after.
-                if (jo.ContainsKey("sourceFilename") &&
-                    jo.ContainsKey("outputFilename") &&
-                    jo.ContainsKey("taskType"))
+                if (parsed.ContainsKey("sourceFilename") &&
+                    parsed.ContainsKey("outputFilename") &&
+                    parsed.ContainsKey("taskType"))
                 {
                     // An exact, case-sensitive match: "frc" or "MCFRC" falls through to the
                     // invalid-taskType error.
-                    string taskType = (string)jo["taskType"];
+                    string taskType = (string)parsed["taskType"];
                     if (taskType == "FRC")
                     {
                         // Only presence is checked; any value, including null or text, passes.
-                        if (jo.ContainsKey("outputFrameRate"))
+                        if (parsed.ContainsKey("outputFrameRate"))
                             return true;
                         else
                         {
@@ -48,13 +48,13 @@ namespace dbmng
                     {
                         // Refused before its own field check, so an FRC-only install reports the
                         // licence error even when timeReductionSec is missing.
-                        if (wInLicenseFRCOnly)
+                        if (frcOnlyLicense)
                         {
                             errorMessage = "only FRC is licensed, cannot use time reduction";
                             return false;
                         }
 
-                        if (jo.ContainsKey("timeReductionSec"))
+                        if (parsed.ContainsKey("timeReductionSec"))
                             return true;
                         else
                         {
@@ -106,29 +106,29 @@ namespace dbmng
         /// </summary>
         public string GetDataWithAllFields(string jsonData)
         {
-            JObject wTask = JObject.Parse(jsonData);
-            var wObj2 = JsonConvert.DeserializeObject<Dictionary<string, object>>(jsonData);
+            JObject.Parse(jsonData);
+            var data = JsonConvert.DeserializeObject<Dictionary<string, object>>(jsonData);
 
-            EnsureKeyExists(wObj2, "error" , "");
-            EnsureKeyExists(wObj2, "progressPct" , "0.0");
-            EnsureKeyExists(wObj2, "info" , "");
-            EnsureKeyExists(wObj2, "status" , "queue");
-            EnsureKeyExists(wObj2, "maxAttempts" , "0");
-            EnsureKeyExists(wObj2, "attempts" , "0");
-            EnsureKeyExists(wObj2, "processID" , "");
-            EnsureKeyExists(wObj2, "sourceCompletionFolder" , "");
-            EnsureKeyExists(wObj2, "sourceErrorFolder" , "");
+            EnsureKeyExists(data, "error" , "");
+            EnsureKeyExists(data, "progressPct" , "0.0");
+            EnsureKeyExists(data, "info" , "");
+            EnsureKeyExists(data, "status" , "queue");
+            EnsureKeyExists(data, "maxAttempts" , "0");
+            EnsureKeyExists(data, "attempts" , "0");
+            EnsureKeyExists(data, "processID" , "");
+            EnsureKeyExists(data, "sourceCompletionFolder" , "");
+            EnsureKeyExists(data, "sourceErrorFolder" , "");
             
             // Local time; an incoming dtCreation is kept, so only new tasks get the server's
             // clock.
-            DateTime wNow = DateTime.Now;
-            EnsureKeyExists(wObj2, "dtCreation" , wNow);
-            EnsureKeyExists(wObj2, "dtStart" , "");
-            EnsureKeyExists(wObj2, "dtEnd" , "");
-            EnsureKeyExists(wObj2, "dtLastProgressSet" , "");
+            DateTime now = DateTime.Now;
+            EnsureKeyExists(data, "dtCreation" , now);
+            EnsureKeyExists(data, "dtStart" , "");
+            EnsureKeyExists(data, "dtEnd" , "");
+            EnsureKeyExists(data, "dtLastProgressSet" , "");
 
 
-            return JsonConvert.SerializeObject(wObj2);
+            return JsonConvert.SerializeObject(data);
         }
 
         private static void EnsureKeyExists(Dictionary<string, object> data, string key, object defaultValue)

@@ -19,15 +19,15 @@ namespace dbMngLib
         public static List<string> GetTasksToStart(string baseUrl, LoggerMod logger)
         {
             string url = baseUrl +"?status=queue";
-            List<string> list1 = HelperHttpClient.GetStringListFromApi(url, logger);
+            List<string> queuedTasks = HelperHttpClient.GetStringListFromApi(url, logger);
 
             url = baseUrl + "?status=task-error-awaitingretry";
-            List<string> list2 = HelperHttpClient.GetStringListFromApi(url, logger);
+            List<string> retryTasks = HelperHttpClient.GetStringListFromApi(url, logger);
 
             // If either request fails, its part is left out of the result rather than stopping the
             // call.
-            list1.AddRange(list2); // Append lines from the second list to the end of the first list
-            return list1;
+            queuedTasks.AddRange(retryTasks); // Append lines from the second list to the end of the first list
+            return queuedTasks;
 
 
         }

@@ -8,7 +8,7 @@ namespace qTaskRun
     // For testing
     public class TaskManagementMock : ITaskManagement
     {
-        private int _queuedCallCount = 0; // internal id incremented on each GetQueuedTasksIDs
+        private int _queuedCallCount = 0; // counts the GetQueuedTasksIDs calls
 
         public List<string> GetQueuedTasksIDs(LoggerMod logger) {
             List<string> ids = new List<string>();
