@@ -231,7 +231,7 @@ namespace DoTaskFromID
             logger.InitLog("DoTaskFromID.log");
             _logger = logger;
 
-            // Logged at ERROR level so the start marker shows whatever log level is set.
+            // Logged at Error level so the start marker shows whatever log level is set.
             logger.LogMessage(LoggerMod.Level.Error, "=======   Start of app   ========");
 
             AppDomain currentDomain = AppDomain.CurrentDomain;

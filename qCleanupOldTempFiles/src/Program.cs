@@ -32,7 +32,7 @@ namespace qCleanupOldTempFiles
             _logger = new LoggerMod(args);
             _logger.InitLog("cleanupOldTempFiles.log");
 
-            // The start marker is logged at ERROR level.
+            // The start marker is logged at Error level.
             _logger.LogMessage(LoggerMod.Level.Error, "=======   Start of app   ========");
 
             // The handler is attached only after logging starts, so it can write to the log before
