@@ -46,11 +46,11 @@ namespace dbMngLib
         {
             //get all the setting ids
             List<String> settingIDs = dbMngLib.HelperHttpClient.GetStringListFromApi(baseUrl, logger);
-            for ( int a = 0; a < settingIDs.Count; a++)
+            for (int i = 0; i < settingIDs.Count; i++)
             {
                 try
                 {
-                    string settingURL = baseUrl + "/" + settingIDs[a];
+                    string settingURL = baseUrl + "/" + settingIDs[i];
                     string jsonItem = dbMngLib.HelperHttpClient.GetJsonDataFromApi(settingURL, logger);
                     JObject json = JObject.Parse(jsonItem);
                     JToken theSetting;
